@@ -12,7 +12,7 @@ namespace Crimson
     {
         private static MelonPreferences_Category _category;
         internal static MelonPreferences_Entry<bool> Enabled, Blood, Pools, Smears, Breaks, Tinnitus, Sounds;
-        internal static MelonPreferences_Entry<bool> SuppressVanillaBlood, Fusion, PlayerBlood;
+        internal static MelonPreferences_Entry<bool> SuppressVanillaBlood, Fusion, PlayerBlood, BulletHoles, Bruises;
         internal static MelonPreferences_Entry<float> Amount, DrySeconds, Lifetime, BreakThreshold, SoundVolume, RingVolume, BleedSeconds;
         internal static MelonPreferences_Entry<int> MaxTiles, MaxDrops, MaxNpcs;
 
@@ -29,6 +29,8 @@ namespace Crimson
             Breaks = _category.CreateEntry("BoneBreaks", true);
             Tinnitus = _category.CreateEntry("Tinnitus", true);
             Sounds = _category.CreateEntry("BloodSounds", true);
+            BulletHoles = _category.CreateEntry("BulletHoles", true);
+            Bruises = _category.CreateEntry("Bruises", true);
             Amount = _category.CreateEntry("BloodAmount", 1.4f);
             DrySeconds = _category.CreateEntry("DrySeconds", 40f);
             Lifetime = _category.CreateEntry("StainLifetimeSeconds", 240f);

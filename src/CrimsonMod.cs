@@ -10,6 +10,8 @@ using MelonLoader;
 using UnityEngine;
 using Random = System.Random;
 
+[assembly: MelonInfo(typeof(Crimson.CrimsonMod), "Crimson", "1.1.8", "")]
+
 namespace Crimson;
 
 public sealed class CrimsonMod : MelonMod
@@ -18,6 +20,7 @@ public sealed class CrimsonMod : MelonMod
     public BloodSimulation Blood;
     public NpcInjuries Npcs;
     internal PlayerBleeding Players;
+    internal BulletWounds Wounds;
     public readonly SurfaceBlood Surfaces = new();
     public readonly AudioEffects Audio = new();
     private bool _ready, _visualFault;
@@ -33,6 +36,7 @@ public sealed class CrimsonMod : MelonMod
         Blood = new(Surfaces, Audio);
         Npcs = new(Blood, Surfaces, Audio);
         Players = new(Blood);
+        Wounds = new();
         Settings.Initialize();
         Hooking.OnLevelLoaded += LevelLoaded;
         Hooking.OnLevelLoading += LevelLoading;
@@ -57,7 +61,7 @@ public sealed class CrimsonMod : MelonMod
         try { VanillaBlood.Update(); }
         catch (Exception error) { Report("stock blood removal", error); }
         if (!Settings.Blood.Value || _visualFault) return;
-        try { Blood.Update(); Surfaces.Update(); }
+        try { Blood.Update(); Surfaces.Update(); Wounds.Update(); }
         catch (Exception error) { _visualFault = true; Report("blood rendering (disabled until next level)", error); ClearBlood(); }
     }
     public override void OnFixedUpdate()
@@ -116,7 +120,7 @@ public sealed class CrimsonMod : MelonMod
             var normal = FaceFinite(attack.normal) && attack.normal.sqrMagnitude > 0.001f ? attack.normal.normalized : -forward;
             var seed = Random.Shared.Next();
             var severity = float.IsFinite(attack.damage) ? Mathf.Max(1f, attack.damage) : 1f;
-            Blood.Spray(source, forward, normal, severity, impact.GetInstanceID(), seed, kind, sharingWeight: 1f);
+            Blood.Spray(source, forward, normal, severity, impact.GetInstanceID(), seed, kind, amountScale: 1f);
             NetworkEffects.Splash(source, forward, normal, severity, seed, kind);
         }
         catch (Exception error) { Report("blood surface hook", error); }
@@ -131,7 +135,7 @@ public sealed class CrimsonMod : MelonMod
         Blood.Spray(head.position + head.forward * .7f - head.up * .15f, Vector3.down, head.forward, 18f, 0, null, BloodKind.Red);
         LoggerInstance.Msg("Test blood spawned in front of the headset. Use Print diagnostics after it lands.");
     }
-    public void ClearBlood() { Blood.Clear(); Surfaces.Clear(); }
+    public void ClearBlood() { Blood.Clear(); Surfaces.Clear(); Wounds.Clear(); }
     public void Clear() { Npcs.Clear(); Players.Clear(); ClearBlood(); Audio.Clear(); VanillaBlood.Clear(); NetworkEffects.Clear(); _seenHits.Clear(); }
     internal void Diagnostics()
     {

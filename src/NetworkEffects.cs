@@ -39,6 +39,7 @@ namespace Crimson
 
         internal static void Hit(Il2CppSLZ.Marrow.PuppetMasta.PuppetMaster puppet, int muscle, Vector3 point, Vector3 direction, Vector3 normal, float damage, int attackType, int seed, BloodKind kind, Organ organ, Vector3? exit)
         {
+            var local = puppet.muscles[muscle].transform;
             Send(new EffectPacket
             {
                 Kind = EffectKind.Hit,
@@ -47,10 +48,10 @@ namespace Crimson
                 Blood = kind,
                 Organ = organ,
                 HasExit = exit.HasValue,
-                ExitPoint = exit.HasValue ? N(exit.Value) : System.Numerics.Vector3.Zero,
-                Point = N(point),
-                Direction = N(direction),
-                Normal = N(normal),
+                ExitPoint = exit.HasValue ? N(local.InverseTransformPoint(exit.Value)) : System.Numerics.Vector3.Zero,
+                Point = N(local.InverseTransformPoint(point)),
+                Direction = N(local.InverseTransformDirection(direction)),
+                Normal = N(local.InverseTransformDirection(normal)),
                 Amount = Mathf.Clamp(damage, 0, 500),
                 AttackType = attackType,
                 Seed = seed

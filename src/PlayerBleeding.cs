@@ -109,6 +109,8 @@ internal sealed class PlayerBleeding(BloodSimulation blood)
         LastOrgan = resolved;
         if (exit.HasValue) ExitHits++;
         _blood.WoundSpray(point, exit, direction, normal, damage, rig.GetInstanceID(), seed, Core.BloodKind.Red, resolved);
+        if (attackType == AttackType.Piercing) CrimsonMod.Instance?.Wounds.Hit(rig.gameObject, rig.avatar.transform, transform, rig, point, normal, direction, exit, seed, Core.BloodKind.Red);
+        else if (attackType == AttackType.Blunt) CrimsonMod.Instance?.Wounds.BruiseHit(rig.gameObject, rig.avatar.transform, transform, rig, point, normal, seed);
         if (!remote) NetworkEffects.PlayerHit(rig, bone, point, direction, normal, damage, seed, (int)attackType, resolved, exit);
         if (!_wounds.TryGetValue(key, out var wound))
         {
@@ -153,7 +155,7 @@ internal sealed class PlayerBleeding(BloodSimulation blood)
     }
 
     static bool Finite(Vector3 v) => float.IsFinite(v.x) && float.IsFinite(v.y) && float.IsFinite(v.z);
-    internal void Clear() { _wounds.Clear(); _seen.Clear(); }
+    internal void Clear() { _wounds.Clear(); _seen.Clear(); CrimsonMod.Instance?.Wounds?.ClearPlayers(); }
 }
 
 [HarmonyPatch(typeof(PlayerDamageReceiver), nameof(PlayerDamageReceiver.ReceiveAttack))]

@@ -8,17 +8,18 @@ namespace Crimson.Core
     internal static class FaceSurface
     {
         internal static bool Raycast(System.Collections.Generic.IReadOnlyList<FaceTriangle> triangles, Vector3 origin,
-            Vector3 direction, float length, out Vector3 point, out Vector3 normal)
+            Vector3 direction, float length, out Vector3 point, out Vector3 normal, out int hitIndex)
         {
-            normal = point = default;
+            normal = point = default; hitIndex = -1;
             if (!Finite(origin) || !Finite(direction) || !float.IsFinite(length) || length <= 0 ||
                 direction.LengthSquared() < 1e-12f)
                 return false;
             direction = Vector3.Normalize(direction);
             var bestDistance = length;
-            var found = false;
+            var index = -1;
             foreach (var triangle in triangles)
             {
+                index++;
                 var edgeOne = triangle.B - triangle.A;
                 var edgeTwo = triangle.C - triangle.A;
                 var p = Vector3.Cross(direction, edgeTwo);
@@ -37,9 +38,9 @@ namespace Crimson.Core
                 normal = Vector3.Normalize(Vector3.Cross(edgeOne, edgeTwo));
                 if (Vector3.Dot(normal, direction) > 0) normal = -normal;
                 point = origin + direction * distance;
-                found = true;
+                hitIndex = index;
             }
-            return found;
+            return hitIndex >= 0;
         }
 
         internal static bool Finite(Vector3 v) => float.IsFinite(v.X) && float.IsFinite(v.Y) && float.IsFinite(v.Z);

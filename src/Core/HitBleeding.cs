@@ -38,7 +38,7 @@ namespace Crimson.Core
         internal static float Duration(Organ organ, float seconds) =>
             Math.Clamp((float.IsFinite(seconds) ? seconds : 35f) * Profile(organ).Duration, 1f, 120f);
 
-        internal static float Interval(Organ organ, float baseline, float remaining) =>
+        internal static float Interval(Organ organ, float baseline, float remaining = 1) =>
             Math.Clamp(baseline / (Profile(organ).Flow * Math.Clamp(remaining, .15f, 1f)), .06f, 20f);
 
         internal static int SprayCount(float damage, float setting, float scale)

@@ -357,7 +357,7 @@ namespace Crimson.Core
             // Without HasExit, ExitPoint must be exactly zero, so each packet has only one
             // accepted encoding.
             if (!HasExit && ExitPoint != System.Numerics.Vector3.Zero) return false;
-            if ((HasExit || Organ != Organ.None) && Kind is not (EffectKind.Hit or EffectKind.PlayerHit or EffectKind.Splash)) return false;
+            if ((HasExit || Organ != Organ.Unknown) && Kind is not (EffectKind.Hit or EffectKind.PlayerHit or EffectKind.Splash)) return false;
             if (Kind == EffectKind.Begin) return true;
             if (MathF.Abs(Point.X) > 100000 || MathF.Abs(Point.Y) > 100000 || MathF.Abs(Point.Z) > 100000) return false;
             if (MathF.Abs(ExitPoint.X) > 100000 || MathF.Abs(ExitPoint.Y) > 100000 || MathF.Abs(ExitPoint.Z) > 100000) return false;

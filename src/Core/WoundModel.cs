@@ -3,6 +3,6 @@
  */
 namespace Crimson.Core;
 
-internal enum EffectKind : byte { Hello, Hit, Splash, Crack, Blast, PlayerHit }
+internal enum EffectKind : byte { Begin, Hit, Splash, Crack, Blast, PlayerHit }
 internal enum Organ : byte { Unknown, Brain, Heart, Lung, Liver, Kidney, Abdomen, SoftTissue, Extremity, Neck }
 internal enum FractureImpact { Other, Blunt, Piercing, Slicing, Stabbing }
