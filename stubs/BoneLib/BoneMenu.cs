@@ -1,7 +1,6 @@
 // Stand-in for BoneLib's BoneMenu: a tree of pages and elements. The host finds an element by its path
-// (e.g. "Page/Sub page/Label"), presses it or sets it from text, and prints the tree.
+// (e.g. "Page/Sub page/Label") and presses it or sets it from text.
 using System.Globalization;
-using System.Text;
 using UnityEngine;
 
 namespace BoneLib.BoneMenu;
@@ -13,13 +12,11 @@ public abstract class Element(string name, Color color)
     public virtual void Press() => throw new InvalidOperationException($"'{Name}' cannot be pressed");
     /// <summary>Parses the text, clamps it to the element's bounds, stores it and invokes the callback.</summary>
     public virtual void Set(string text) => throw new InvalidOperationException($"'{Name}' holds no value");
-    public virtual string Display => Name;
 }
 
 public sealed class FunctionElement(string name, Color color, Action callback) : Element(name, color)
 {
     public override void Press() => callback?.Invoke();
-    public override string Display => Name + " ()";
 }
 
 public sealed class BoolElement(string name, Color color, bool value, Action<bool> callback) : Element(name, color)
@@ -30,35 +27,26 @@ public sealed class BoolElement(string name, Color color, bool value, Action<boo
         if (!bool.TryParse(text.Trim(), out var v)) throw new FormatException($"'{text}' is not true/false");
         Value = v; callback?.Invoke(v);
     }
-    public override string Display => $"{Name} = {Value}";
 }
 
-public sealed class FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : Element(name, color)
+public sealed class FloatElement(string name, Color color, float value, float min, float max, Action<float> callback) : Element(name, color)
 {
     public float Value { get; private set; } = value;
-    public float Increment => increment;
-    public float Min => min;
-    public float Max => max;
     public override void Set(string text)
     {
         if (!float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) || !float.IsFinite(v)) throw new FormatException($"'{text}' is not a number");
         Value = Math.Clamp(v, min, max); callback?.Invoke(Value);
     }
-    public override string Display => FormattableString.Invariant($"{Name} = {Value} ({min}..{max}, step {increment})");
 }
 
-public sealed class IntElement(string name, Color color, int value, int increment, int min, int max, Action<int> callback) : Element(name, color)
+public sealed class IntElement(string name, Color color, int value, int min, int max, Action<int> callback) : Element(name, color)
 {
     public int Value { get; private set; } = value;
-    public int Increment => increment;
-    public int Min => min;
-    public int Max => max;
     public override void Set(string text)
     {
         if (!long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v)) throw new FormatException($"'{text}' is not a whole number");
         Value = (int)Math.Clamp(v, min, max); callback?.Invoke(Value);
     }
-    public override string Display => $"{Name} = {Value} ({min}..{max}, step {increment})";
 }
 
 public sealed class Page(string name, Color color) : Element(name, color)
@@ -74,8 +62,8 @@ public sealed class Page(string name, Color color) : Element(name, color)
     public Page CreatePage(string name, Color color) => Add(new Page(name, color));
     public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, color, callback));
     public BoolElement CreateBool(string name, Color color, bool value, Action<bool> callback) => Add(new BoolElement(name, color, value, callback));
-    public FloatElement CreateFloat(string name, Color color, float value, float increment, float min, float max, Action<float> callback) => Add(new FloatElement(name, color, value, increment, min, max, callback));
-    public IntElement CreateInt(string name, Color color, int value, int increment, int min, int max, Action<int> callback) => Add(new IntElement(name, color, value, increment, min, max, callback));
+    public FloatElement CreateFloat(string name, Color color, float value, float increment, float min, float max, Action<float> callback) => Add(new FloatElement(name, color, value, min, max, callback));
+    public IntElement CreateInt(string name, Color color, int value, int increment, int min, int max, Action<int> callback) => Add(new IntElement(name, color, value, min, max, callback));
 
     /// <summary>The element at a path below this page; names may themselves contain '/'.</summary>
     public Element Get(string path)
@@ -86,22 +74,5 @@ public sealed class Page(string name, Color color) : Element(name, color)
             if (e is Page p && path.StartsWith(e.Name + "/", StringComparison.Ordinal) && p.Get(path[(e.Name.Length + 1)..]) is { } found) return found;
         }
         return null;
-    }
-
-    public override string Display => Name + "/";
-    /// <summary>The tree below this page, one element a line, indented by depth.</summary>
-    public string Print()
-    {
-        var text = new StringBuilder();
-        void Walk(Page page, int depth)
-        {
-            foreach (var e in page.Elements)
-            {
-                text.Append(' ', depth * 2).AppendLine(e.Display);
-                if (e is Page p) Walk(p, depth + 1);
-            }
-        }
-        Walk(this, 0);
-        return text.ToString();
     }
 }

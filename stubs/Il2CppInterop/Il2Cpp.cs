@@ -3,11 +3,6 @@
 using System.Collections;
 using Il2CppInterop.Runtime.InteropTypes;
 
-namespace Il2CppInterop.Runtime
-{
-    public static class Il2CppType { public static Type Of<T>() => typeof(T); }
-}
-
 namespace Il2CppInterop.Runtime.InteropTypes
 {
     public class Il2CppObjectBase
@@ -28,7 +23,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public T this[int index] { get => Items[index]; set => Items[index] = value; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public static implicit operator T[](Il2CppArrayBase<T> array) => array == null ? null : (T[])array.Items.Clone();
     }
 
     // Like the real wrapper, construction from a managed array copies it.

@@ -2,18 +2,14 @@
 // source tracks whether it is playing from its clip length, pitch and Time.unscaledTime.
 namespace UnityEngine.Audio
 {
-    public class AudioMixerGroup : Object
-    {
-        public AudioMixerGroup() { }
-        public AudioMixerGroup(string name) => this.name = name;
-    }
+    public class AudioMixerGroup : Object { }
 }
 
 namespace UnityEngine
 {
     using UnityEngine.Audio;
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic }
 
     public sealed class AudioClip : Object
     {
@@ -31,12 +27,6 @@ namespace UnityEngine
         {
             if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
             for (var i = 0; i < data.Length; i++) _data[(offsetSamples * channels + i) % _data.Length] = data[i];
-            return true;
-        }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            for (var i = 0; i < data.Length; i++) data[i] = _data[(offsetSamples * channels + i) % _data.Length];
             return true;
         }
     }

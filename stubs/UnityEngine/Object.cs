@@ -18,7 +18,6 @@ namespace UnityEngine
         public int GetInstanceID() => _id;
         public override int GetHashCode() => _id;
         public override bool Equals(object other) => other is Object o ? this == o : other is null && !this;
-        public override string ToString() => $"{name} ({GetType().FullName})";
 
         // A destroyed object compares equal to null and tests false, like Unity's.
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
@@ -40,8 +39,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object => Live.Values.OfType<T>().Where(Findable).ToArray();
     }
 
-    public class ScriptableObject : Object { }
-
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new();
@@ -56,7 +53,6 @@ namespace UnityEngine
             transform = new Transform { gameObject = this };
             components.Add(transform);
         }
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => _active = value;
 
@@ -106,7 +102,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject ? gameObject.name : base.name; set { if (gameObject) gameObject.name = value; else base.name = value; } }
-        public override string ToString() => $"{name} ({GetType().FullName})";
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public T GetComponentInParent<T>(bool includeInactive = false) where T : class => gameObject.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -133,7 +128,6 @@ namespace UnityEngine
     // Host-facing scene control (no Unity counterpart).
     public static class SceneState
     {
-        public static IEnumerable<Object> Objects => Live.Values.ToArray();
         public static IEnumerable<GameObject> GameObjects => Live.Values.OfType<GameObject>().ToArray();
         public static IEnumerable<GameObject> Roots => GameObjects.Where(g => g.transform.parent is null);
         static SortedDictionary<int, Object> Live => Object.Live;

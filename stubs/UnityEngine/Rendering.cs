@@ -5,8 +5,8 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum ShadowCastingMode { Off, On }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
 }
 
 namespace UnityEngine
@@ -105,23 +105,18 @@ namespace UnityEngine
         public int renderQueue { get => _queue < 0 ? 2000 : _queue; set => _queue = value; }
         public bool HasProperty(string name) => true;
         public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => _tags.TryGetValue(tag, out var v) ? v : defaultValue;
         public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.GetValueOrDefault(name);
         public void SetColor(string name, Color value) => _colors[name] = value;
-        public Color GetColor(string name) => _colors.GetValueOrDefault(name);
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public Texture GetTexture(string name) => _textures.GetValueOrDefault(name);
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void SetShaderPassEnabled(string pass, bool enabled) { if (enabled) _disabledPasses.Remove(pass); else _disabledPasses.Add(pass); }
-        public bool GetShaderPassEnabled(string pass) => !_disabledPasses.Contains(pass);
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum FilterMode { Bilinear = 1, Trilinear }
 
     public class Texture : Object
     {
@@ -145,7 +140,6 @@ namespace UnityEngine
             this.width = width; this.height = height; format = textureFormat; this.linear = linear;
             _pixels = new Color32[width * height];
         }
-        public bool isReadable => _readable;
         public void SetPixels32(Color32[] colors)
         {
             if (!_readable) throw new InvalidOperationException("Texture2D is not readable.");
@@ -163,17 +157,13 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         readonly Dictionary<string, Color> _colors = new();
-        public bool isEmpty => _colors.Count == 0;
         public void SetColor(string name, Color value) => _colors[name] = value;
-        public Color GetColor(string name) => _colors.GetValueOrDefault(name);
-        public void Clear() => _colors.Clear();
         internal void CopyTo(MaterialPropertyBlock other) { other._colors.Clear(); foreach (var p in _colors) other._colors[p.Key] = p.Value; }
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -186,7 +176,6 @@ namespace UnityEngine
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])(value ?? []).Clone(); }
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set { if (_materials.Length == 0) _materials = new Material[1]; _materials[0] = value; } }
         public void SetPropertyBlock(MaterialPropertyBlock properties) => (properties ?? new()).CopyTo(_block);
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => _block.CopyTo(dest);
         public virtual Bounds bounds => new(transform.position, Vector3.zero);
         // World AABB of a local box under this renderer's transform.
         internal Bounds WorldBounds(Bounds local)
