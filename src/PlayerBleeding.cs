@@ -155,7 +155,7 @@ internal sealed class PlayerBleeding(BloodSimulation blood)
     }
 
     static bool Finite(Vector3 v) => float.IsFinite(v.x) && float.IsFinite(v.y) && float.IsFinite(v.z);
-    internal void Clear() { _wounds.Clear(); _seen.Clear(); CrimsonMod.Instance?.Wounds?.ClearPlayers(); }
+    internal void Clear() { _wounds.Clear(); _seen.Clear(); CrimsonMod.Instance?.Wounds.ClearPlayers(); }
 }
 
 [HarmonyPatch(typeof(PlayerDamageReceiver), nameof(PlayerDamageReceiver.ReceiveAttack))]
