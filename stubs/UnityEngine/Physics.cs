@@ -108,7 +108,7 @@ namespace UnityEngine
             if (direction.sqrMagnitude < 1e-12f) return 0;
             var triggers = queryTriggerInteraction == QueryTriggerInteraction.Collide || queryTriggerInteraction == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
             var count = 0;
-            foreach (var c in Collider.All.ToArray())
+            foreach (var c in Collider.All)
             {
                 if (count >= results.Length) break;
                 if (!c.Usable || (layerMask & (1 << c.gameObject.layer)) == 0 || c.isTrigger && !triggers) continue;
