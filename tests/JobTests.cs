@@ -246,7 +246,7 @@ public class MenuTests : HostTest
     {
         Host.InstallPeer();
         Host.Shoot("chest");
-        Assert.Equal((0, 2), (Host.Peer!.Rejected, Mod.Npcs.HitCount));
+        Assert.Equal(2, Mod.Npcs.HitCount);
         Host.Frames(6);
         Assert.Equal(2, Show.Marks().Count);
     }

@@ -46,8 +46,7 @@ namespace Il2CppSLZ.Bonelab
 {
     public class Arena_Bomb : MonoBehaviour
     {
-        public bool exploded;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ExplodeBomb() => exploded = true;
+        public void ExplodeBomb() { }
     }
 }

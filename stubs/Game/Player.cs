@@ -19,7 +19,6 @@ public class PlayerDamageReceiver : MonoBehaviour
 
 public class Player_Health : MonoBehaviour
 {
-    public float hp = 100f;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnReceivedDamage(Attack attack, PlayerDamageReceiver.BodyPart part) { if (attack != null) hp -= attack.damage; }
+    public void OnReceivedDamage(Attack attack, PlayerDamageReceiver.BodyPart part) { }
 }

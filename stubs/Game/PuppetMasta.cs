@@ -1,5 +1,5 @@
 // Stand-in for the game's NPC ragdoll puppets: a puppet with muscles and behaviours; a muscle's collision
-// broadcaster hands an attack to the puppet's health, which lowers a plain hp value.
+// broadcaster hands an attack to the puppet's health.
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppSLZ.Marrow.Combat;
@@ -55,16 +55,14 @@ public class BehaviourBaseNav : BehaviourBase
 {
     public SubBehaviourHealth health;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Resurrect() { if (health != null) health.hp = SubBehaviourHealth.MaxHp; }
+    public void Resurrect() { }
 }
 
 public class SubBehaviourHealth : Il2CppObjectBase
 {
-    public const float MaxHp = 100f;
     public BehaviourBase behaviour;
     public bool isOrganic = true;
-    public float hp = MaxHp;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TakeDamage(int m, Attack attack) { if (attack != null) hp -= attack.damage; }
+    public void TakeDamage(int m, Attack attack) { }
 }

@@ -41,7 +41,6 @@ public sealed class Level
     public BoxCollider Floor = null!, Wall = null!, Prop = null!;
     public PuppetMaster Puppet = null!;
     public BehaviourBaseNav Nav = null!;
-    public SkinnedMeshRenderer NpcBody = null!, PlayerBody = null!;
     public RigManager Rig = null!;
     public Audio3dManager Audio = null!;
     public readonly Dictionary<BodyPart, PlayerDamageReceiver> Receivers = new();
@@ -100,7 +99,7 @@ public sealed class Level
         Puppet.targetAnimator = animator;
         Puppet.targetRoot = target;
         Puppet.initiated = true;
-        NpcBody = Skin(target, bones);
+        Skin(target, bones);
     }
 
     void BuildPlayer()
@@ -132,7 +131,7 @@ public sealed class Level
             receiver.health = health;
             Receivers[part.BodyPart] = receiver;
         }
-        PlayerBody = Skin(avatarGo.transform, bones);
+        Skin(avatarGo.transform, bones);
     }
 
     static Transform Bone(Part part, Transform parent)
@@ -144,7 +143,7 @@ public sealed class Level
     }
 
     /// <summary>A skinned body whose mesh is every part's box, in the body root's space (4 vertices a face).</summary>
-    static SkinnedMeshRenderer Skin(Transform parent, Transform[] bones)
+    static void Skin(Transform parent, Transform[] bones)
     {
         var go = new GameObject("Body");
         go.transform.SetParent(parent, false);
@@ -170,7 +169,6 @@ public sealed class Level
         renderer.sharedMesh = new Mesh { name = "Body", vertices = vertices.ToArray(), normals = normals.ToArray(), triangles = triangles.ToArray() };
         renderer.bones = bones;
         renderer.rootBone = bones[0];
-        return renderer;
     }
 
     public Muscle MuscleNamed(string name) => Puppet.muscles[Array.FindIndex(Body, p => p.Name == name)];

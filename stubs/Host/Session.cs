@@ -27,6 +27,7 @@ public sealed class Session
     public Session(string level = "Stand-in level", params MelonBase[] others)
     {
         SceneState.Reset();
+        Time.fixedDeltaTime = Step;
         Page.ResetRoot();
         Hooking.Reset();
         MelonBase.RegisteredMelons.Clear();

@@ -5,12 +5,11 @@ using System.Reflection;
 namespace MelonLoader;
 
 [AttributeUsage(AttributeTargets.Assembly)]
-public sealed class MelonInfoAttribute(Type type, string name, string version, string author) : Attribute
+public sealed class MelonInfoAttribute : Attribute
 {
-    public Type SystemType { get; } = type;
-    public string Name { get; } = name;
-    public string Version { get; } = version;
-    public string Author { get; } = author;
+    public MelonInfoAttribute(Type type, string name, string version, string author) { SystemType = type; Name = name; }
+    public Type SystemType { get; }
+    public string Name { get; }
 }
 
 public static class MelonLogger

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's audio objects. Nothing is heard: clips keep their samples and a
+// Stand-in for UnityEngine's audio objects. Nothing is heard: clips keep their length and a
 // source tracks whether it is playing from its clip length, pitch and Time.unscaledTime.
 namespace UnityEngine.Audio
 {
@@ -13,22 +13,14 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
-        float[] _data = [];
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length => frequency > 0 ? samples / (float)frequency : 0;
+        int _samples, _frequency;
+        public float length => _frequency > 0 ? _samples / (float)_frequency : 0;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("AudioClip.Create: length, channels and frequency must be positive.");
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+            return new AudioClip { name = name, _samples = lengthSamples, _frequency = frequency };
         }
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            for (var i = 0; i < data.Length; i++) _data[(offsetSamples * channels + i) % _data.Length] = data[i];
-            return true;
-        }
+        public bool SetData(float[] data, int offsetSamples) => data != null && offsetSamples >= 0 && offsetSamples < _samples;
     }
 
     public sealed class AudioSource : Behaviour

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's physics queries with box colliders only: oriented boxes under their
-// transform (lossy scale), ray casts with layer masks and trigger filtering, closest points.
+// transform (lossy scale), ray casts with layer masks and trigger filtering (triggers are hit
+// unless a query ignores them), closest points.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
@@ -99,14 +100,13 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new(0, -9.81f, 0);
-        public static bool queriesHitTriggers { get; set; } = true;
 
         // Hits come in no particular order; at most results.Length are stored.
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, Il2CppStructArray<RaycastHit> results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             if (direction.sqrMagnitude < 1e-12f) return 0;
-            var triggers = queryTriggerInteraction == QueryTriggerInteraction.Collide || queryTriggerInteraction == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+            var triggers = queryTriggerInteraction != QueryTriggerInteraction.Ignore;
             var count = 0;
             foreach (var c in Collider.All)
             {

@@ -1,6 +1,7 @@
-// Stand-in for UnityEngine's rendering objects. Nothing is drawn: meshes, materials, shaders,
-// textures and renderers only keep their data so it can be inspected. Shaders exist only when the
-// host creates them (new Shader(name)), so Shader.Find can fail as in a game without that shader.
+// Stand-in for UnityEngine's rendering objects. Nothing is drawn: meshes, textures, renderers and
+// a material's textures keep their data so it can be inspected; other material settings are
+// dropped. Shaders exist only when the host creates them (new Shader(name)), so Shader.Find can
+// fail as in a game without that shader.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine.Rendering
@@ -18,7 +19,6 @@ namespace UnityEngine
         Vector3[] _vertices = [], _normals = [];
         Vector2[] _uv = [];
         readonly List<int[]> _submeshes = [[]];
-        public bool isDynamic { get; private set; }
         public Bounds bounds { get; set; }
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])(value ?? []).Clone(); }
         public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])(value ?? []).Clone(); }
@@ -58,7 +58,7 @@ namespace UnityEngine
             }
             return result;
         }
-        public void MarkDynamic() => isDynamic = true;
+        public void MarkDynamic() { }
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { bounds = default; return; }
@@ -92,26 +92,18 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        readonly Dictionary<string, float> _floats = new();
-        readonly Dictionary<string, Color> _colors = new();
         readonly Dictionary<string, Texture> _textures = new();
-        readonly Dictionary<string, string> _tags = new();
-        readonly HashSet<string> _keywords = new();
-        readonly HashSet<string> _disabledPasses = new();
-        int _queue = -1;
-        public Material(Shader shader) => this.shader = shader;
-        public Shader shader { get; set; }
-        // -1 means the shader's queue; these stand-in shaders are all Geometry (2000).
-        public int renderQueue { get => _queue < 0 ? 2000 : _queue; set => _queue = value; }
+        public Material(Shader shader) { }
+        public int renderQueue { get; set; } = 2000;
         public bool HasProperty(string name) => true;
-        public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
-        public void SetFloat(string name, float value) => _floats[name] = value;
-        public void SetColor(string name, Color value) => _colors[name] = value;
+        public void SetOverrideTag(string tag, string value) { }
+        public void SetFloat(string name, float value) { }
+        public void SetColor(string name, Color value) { }
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public Texture GetTexture(string name) => _textures.GetValueOrDefault(name);
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public void SetShaderPassEnabled(string pass, bool enabled) { if (enabled) _disabledPasses.Remove(pass); else _disabledPasses.Add(pass); }
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
+        public void SetShaderPassEnabled(string pass, bool enabled) { }
     }
 
     public enum TextureFormat { RGBA32 = 4 }
@@ -120,8 +112,6 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
@@ -131,19 +121,16 @@ namespace UnityEngine
     {
         Color32[] _pixels;
         bool _readable = true;
-        public TextureFormat format { get; }
-        public bool linear { get; }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture2D: width and height must be positive.");
-            this.width = width; this.height = height; format = textureFormat; this.linear = linear;
             _pixels = new Color32[width * height];
         }
         public void SetPixels32(Color32[] colors)
         {
             if (!_readable) throw new InvalidOperationException("Texture2D is not readable.");
-            if (colors == null || colors.Length != _pixels.Length) throw new ArgumentException($"Texture2D.SetPixels32: array size {colors?.Length} does not match {width}x{height}.");
+            if (colors == null || colors.Length != _pixels.Length) throw new ArgumentException($"Texture2D.SetPixels32: array size {colors?.Length} does not match {_pixels.Length}.");
             _pixels = (Color32[])colors.Clone();
         }
         public Color32[] GetPixels32()
@@ -156,9 +143,7 @@ namespace UnityEngine
 
     public sealed class MaterialPropertyBlock
     {
-        readonly Dictionary<string, Color> _colors = new();
-        public void SetColor(string name, Color value) => _colors[name] = value;
-        internal void CopyTo(MaterialPropertyBlock other) { other._colors.Clear(); foreach (var p in _colors) other._colors[p.Key] = p.Value; }
+        public void SetColor(string name, Color value) { }
     }
 
     public sealed class MeshFilter : Component
@@ -169,13 +154,12 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] _materials = [];
-        readonly MaterialPropertyBlock _block = new();
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])(value ?? []).Clone(); }
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set { if (_materials.Length == 0) _materials = new Material[1]; _materials[0] = value; } }
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => (properties ?? new()).CopyTo(_block);
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
         public virtual Bounds bounds => new(transform.position, Vector3.zero);
         // World AABB of a local box under this renderer's transform.
         internal Bounds WorldBounds(Bounds local)

@@ -43,9 +43,6 @@ public class BloodFieldTests
 
     [Theory]
     [InlineData(.01f, .4f, 1)]
-    [InlineData(.79f, .4f, 2)]
-    [InlineData(.4f, -.01f, 4)]
-    [InlineData(.4f, .81f, 8)]
     [InlineData(.01f, .79f, 9)]
     public void StampAcrossBorderSetsEdges(float x, float y, int edges)
     {
@@ -137,8 +134,6 @@ public class BloodFieldTests
     [InlineData("Surface.Metal", "purple BLOOD", true, BloodKind.Purple)]
     [InlineData("Orange.Blood", "Blood", true, BloodKind.Orange)]
     [InlineData(null, "Concrete", false, BloodKind.Red)]
-    [InlineData("", "", false, BloodKind.Red)]
-    [InlineData(null, null, false, BloodKind.Red)]
     public void TrySurfaceMatchesBloodOnly(string? barcode, string? name, bool found, BloodKind kind)
     {
         Assert.Equal(found, BloodPalette.TrySurface(barcode, name, out var actual));

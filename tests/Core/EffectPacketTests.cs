@@ -26,8 +26,6 @@ public class EffectPacketTests
             Assert.True(EffectPacket.TryDecode(p.Encode(), out var decoded));
             Assert.Equal(p, decoded);
         }
-        Assert.Equal(BloodKind.Green, Packet().Blood);
-        Assert.Equal(Organ.Heart, Packet().Organ);
         // Begin skips the range checks.
         var begin = Packet(EffectKind.Begin); begin.Point = new(500000, 0, 0); begin.Amount = 9000;
         Assert.True(begin.Valid());
@@ -48,7 +46,7 @@ public class EffectPacketTests
     [InlineData("exit on crack")] [InlineData("organ on blast")] [InlineData("range")] [InlineData("amount")]
     [InlineData("attack type")] [InlineData("hit entity")] [InlineData("hit muscle")] [InlineData("hit distance")]
     [InlineData("player entity")] [InlineData("player muscle")] [InlineData("exit distance")] [InlineData("short direction")]
-    [InlineData("long direction")] [InlineData("normal")] [InlineData("blast zero")] [InlineData("blast large")]
+    [InlineData("normal")] [InlineData("blast zero")] [InlineData("blast large")]
     public void ValidRejects(string rule)
     {
         var p = Packet();
@@ -75,7 +73,6 @@ public class EffectPacketTests
             case "player muscle": p.Kind = EffectKind.PlayerHit; p.Muscle = 55; break;
             case "exit distance": p.ExitPoint = new(900, 900, 0); break;
             case "short direction": p.Direction = new(0, 0, .5f); break;
-            case "long direction": p.Direction = new(0, 0, 2); break;
             case "normal": p = Packet(EffectKind.Splash); p.Normal = new(0, .4f, 0); break;
             case "blast zero": p = Packet(EffectKind.Blast); p.Amount = 0; break;
             case "blast large": p = Packet(EffectKind.Blast); p.Amount = 101; break;

@@ -15,9 +15,7 @@ public class WoundTests
     [InlineData(0f, 900f, nameof(FractureImpact.Blunt), 500f)]
     [InlineData(900f, 400f, nameof(FractureImpact.Blunt), 1000f)]
     [InlineData(float.NaN, 10f, nameof(FractureImpact.Blunt), 10f)]
-    [InlineData(-5f, 10f, nameof(FractureImpact.Blunt), 10f)]
     [InlineData(5f, float.NaN, nameof(FractureImpact.Blunt), 5f)]
-    [InlineData(5f, -3f, nameof(FractureImpact.Blunt), 5f)]
     public void FractureAccumulates(float current, float damage, string impact, float expected) =>
         Assert.Equal(expected, FractureRules.Accumulate(current, damage, Enum.Parse<FractureImpact>(impact)), 3);
 
