@@ -305,7 +305,7 @@ public sealed class SurfaceBlood
             tile.Heights[i] = BloodRelief.Height(density, wet) * (.9f + .2f * grain) + drying;
             tile.Pixels[i] = new Color32(ToSrgb8(sample.Red), ToSrgb8(sample.Green), ToSrgb8(sample.Blue),
                                           (byte)(255 * sample.Alpha * fade));
-            tile.WetPixels[i] = new Color32(0, 0, 0, (byte)(255 * sample.Smoothness * (.65f + .7f * grain)));
+            tile.WetPixels[i] = new Color32(0, 0, 0, (byte)(255 * Mathf.Clamp01(sample.Smoothness * (.65f + .7f * grain))));
         }
         // Normals come from central differences of Heights scaled by 90. They are rebuilt only
         // when density changed.

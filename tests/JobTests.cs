@@ -119,6 +119,9 @@ public class SurfaceTests : HostTest
         Assert.True(stain.Painted > 0 && stain.Mean.r > 2 * stain.Mean.g && stain.Mean.r > 2 * stain.Mean.b, "a red stain");
         Assert.True(MathF.Abs(stain.At.x - .3f) < .05f && MathF.Abs(stain.At.z + 1) < .05f, "where the droplet landed");
         Assert.Contains(Show.Pools(Mod), radius => radius > 0);
+        // Fresh blood is glossy in every texel, grainy ones most of all.
+        var gloss = (UnityEngine.Texture2D)Object.FindObjectsOfType<UnityEngine.MeshRenderer>().First(r => r.gameObject.name == "Crimson surface").sharedMaterial.GetTexture("_MetallicGlossMap");
+        Assert.All(gloss.GetPixels32().Where(texel => texel.a > 0), texel => Assert.InRange(texel.a, 100, 255));
     }
 
     [Fact]
