@@ -159,8 +159,8 @@ internal sealed class BulletWounds
                 if(n.LengthSquared()<1e-8f||MathF.Abs(align)<.25f)n=liveAnchorNormal;else if(align<0)n=-n;
                 // Bullet vertices are lifted by a per-UV height from BulletMark. Bruises sit only
                 // the Clearance of 0.001 above the surface.
-                float preserved=Request.Style==CharacterMarkStyle.Bullet?BulletMark.Height(Binding[i].UV,Request.Exit):0;
-                var p=Binding[i].Position(Pose.World)+n*(Clearance+preserved);
+                float height=Request.Style==CharacterMarkStyle.Bullet?BulletMark.Height(Binding[i].UV,Request.Exit):0;
+                var p=Binding[i].Position(Pose.World)+n*(Clearance+height);
                 // Go is a child of the renderer at identity local pose, so renderer-local
                 // coordinates are also the patch's mesh coordinates.
                 Vertices[i]=NetworkEffects.U(Vector3.Transform(p,Pose.Inverse));Normals[i]=NetworkEffects.U(Pose.ToLocalNormal(n));
@@ -396,7 +396,7 @@ internal sealed class BulletWounds
         var origin=NetworkEffects.N(centerWorld+normalWorld*.12f);
         var rayDirection=NetworkEffects.N(-normalWorld);
         Pose? best=null;
-        Vector3 center=default;Vector3 favor=default;float bestDistance=float.MaxValue;int bestTriangle=-1;
+        Vector3 center=default;Vector3 centerNormal=default;float bestDistance=float.MaxValue;int bestTriangle=-1;
         var createdPoses=new List<Pose>();
         try
         {
@@ -436,16 +436,16 @@ internal sealed class BulletWounds
                 {float d=Vector3.DistanceSquared(NetworkEffects.N(centerWorld),nearest);if(!hit||d<exactDistance){hit=true;exactPoint=nearest;exactNormal=nearestNormal;exactTriangle=nearestTriangle;exactDistance=d;}}
                 // Only a strictly closer surface replaces the current winner across renderers.
                 if(!hit||exactDistance>=bestDistance)continue;
-                bestDistance=exactDistance;best=pose;center=exactPoint;favor=exactNormal;bestTriangle=exactTriangle;
+                bestDistance=exactDistance;best=pose;center=exactPoint;centerNormal=exactNormal;bestTriangle=exactTriangle;
             }
             if(best==null){SurfaceMisses++;LastResult="no matching skin surface near hit";return false;}
             var frame=request.Style==CharacterMarkStyle.Bruise
-                ?BruiseMark.Frame(center,favor,request.Seed)
-                :BulletMark.Frame(center,favor,request.Seed,request.Exit);
+                ?BruiseMark.Frame(center,centerNormal,request.Seed)
+                :BulletMark.Frame(center,centerNormal,request.Seed,request.Exit);
             // The patch is built on the winning pose's world data around the triangle that was
             // hit.
-            var binded=WoundPatch.Build(best.World,best.Indices,bestTriangle,frame);
-            if(binded.Length==0){EmptyPatches++;LastResult="surface found but mark patch was empty";return false;}
+            var binding=WoundPatch.Build(best.World,best.Indices,bestTriangle,frame);
+            if(binding.Length==0){EmptyPatches++;LastResult="surface found but mark patch was empty";return false;}
             var localCenter=Vector3.Transform(center,best.Inverse);
             // A mark of the same style and side on the same pose, made within 0.08 s and within 2
             // mm (0.000004 = 0.002²), counts as this one. Success is reported without creating a
@@ -456,18 +456,18 @@ internal sealed class BulletWounds
             GameObject? go=null;
             try
             {
-                var verts=new UnityEngine.Vector3[binded.Length];
-                mesh.vertices=verts;mesh.uv=binded.Select(b=>new Vector2(b.UV.X,b.UV.Y)).ToArray();
+                var verts=new UnityEngine.Vector3[binding.Length];
+                mesh.vertices=verts;mesh.uv=binding.Select(b=>new Vector2(b.UV.X,b.UV.Y)).ToArray();
                 // The indices follow the binding order, so every three consecutive binding entries
                 // form one triangle with unshared vertices.
-                mesh.triangles=Enumerable.Range(0,binded.Length).ToArray();
+                mesh.triangles=Enumerable.Range(0,binding.Length).ToArray();
                 // Parenting with worldPositionStays false leaves the child at identity local pose
                 // under the renderer.
                 go=new GameObject("Crimson bullet wound");go.layer=best.Source.gameObject.layer;go.transform.SetParent(best.Source.transform,false);
                 go.AddComponent<MeshFilter>().sharedMesh=mesh;
                 var renderer=go.AddComponent<MeshRenderer>();renderer.sharedMaterial=Material(request.Style,request.Kind,request.Seed&7,request.Exit);renderer.shadowCastingMode=ShadowCastingMode.Off;renderer.receiveShadows=true;
-                var normal=NetworkEffects.U(favor).normalized;
-                var mark=new Mark{Request=request,Pose=best,Binding=binded,Vertices=verts,Normals=new UnityEngine.Vector3[verts.Length],Mesh=mesh,Go=go,Renderer=renderer,LocalCenter=localCenter,SurfaceNormalLocal=request.Anchor.InverseTransformDirection(normal).normalized};
+                var normal=NetworkEffects.U(centerNormal).normalized;
+                var mark=new Mark{Request=request,Pose=best,Binding=binding,Vertices=verts,Normals=new UnityEngine.Vector3[verts.Length],Mesh=mesh,Go=go,Renderer=renderer,LocalCenter=localCenter,SurfaceNormalLocal=request.Anchor.InverseTransformDirection(normal).normalized};
                 // Refit fills the zeroed vertices and the normals before the mark is first drawn.
                 mark.Refit();_marks.Add(mark);LastResult=request.Style==CharacterMarkStyle.Bruise?"bruise created":"bullet mark created";
                 if(!_poses.ContainsKey(best.Source.GetInstanceID()))

@@ -115,9 +115,9 @@ public sealed class CrimsonMod : MelonMod
             if (_hitFrame != Time.frameCount) { _seenHits.Clear(); _hitFrame = Time.frameCount; }
             if (!_seenHits.Add((impact.Pointer, attack.Pointer, -1))) return;
             var source = attack.origin;
-            if (!FaceFinite(source) || Vector3.Distance(source, impact.transform.position) > 1f) source = impact.transform.position;
-            var forward = FaceFinite(attack.direction) && attack.direction.sqrMagnitude > 0.001f ? attack.direction.normalized : -impact.transform.forward;
-            var normal = FaceFinite(attack.normal) && attack.normal.sqrMagnitude > 0.001f ? attack.normal.normalized : -forward;
+            if (!Finite(source) || Vector3.Distance(source, impact.transform.position) > 1f) source = impact.transform.position;
+            var forward = Finite(attack.direction) && attack.direction.sqrMagnitude > 0.001f ? attack.direction.normalized : -impact.transform.forward;
+            var normal = Finite(attack.normal) && attack.normal.sqrMagnitude > 0.001f ? attack.normal.normalized : -forward;
             var seed = Random.Shared.Next();
             var severity = float.IsFinite(attack.damage) ? Mathf.Max(1f, attack.damage) : 1f;
             Blood.Spray(source, forward, normal, severity, impact.GetInstanceID(), seed, kind, amountScale: 1f);
@@ -125,7 +125,7 @@ public sealed class CrimsonMod : MelonMod
         }
         catch (Exception error) { Report("blood surface hook", error); }
     }
-    private static bool FaceFinite(Vector3 v) => float.IsFinite(v.x) && float.IsFinite(v.y) && float.IsFinite(v.z);
+    private static bool Finite(Vector3 v) => float.IsFinite(v.x) && float.IsFinite(v.y) && float.IsFinite(v.z);
 
     internal void TestBlood()
     {

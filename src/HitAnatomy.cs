@@ -41,9 +41,9 @@ static class HitAnatomy
     {
         if (!hips || !head || !left || !right) return Organ.Unknown;
         var origin = NetworkEffects.N(hips.position);
-        if (!HitBleeding.TryFrame(origin, NetworkEffects.N(head.position), NetworkEffects.N(right.position - left.position), out var right2, out var up1, out var forward1, out var shoulder))
+        if (!HitBleeding.TryFrame(origin, NetworkEffects.N(head.position), NetworkEffects.N(right.position - left.position), out var up, out var side, out var forward, out var height))
             return Organ.Unknown;
-        return HitBleeding.AlongPath(HitBleeding.BodyPoint(NetworkEffects.N(entry), origin, right2, up1, forward1, shoulder), HitBleeding.BodyPoint(NetworkEffects.N(end), origin, right2, up1, forward1, shoulder));
+        return HitBleeding.AlongPath(HitBleeding.BodyPoint(NetworkEffects.N(entry), origin, up, side, forward, height), HitBleeding.BodyPoint(NetworkEffects.N(end), origin, up, side, forward, height));
     }
     internal static bool Exit(Collider collider, Vector3 entry, Vector3 direction, out Vector3 exit)
     {

@@ -71,10 +71,10 @@ public sealed class NpcInjuries {
 		if (muscle == null || !muscle.transform || muscle.props == null) return false;
 		bool partBlood = NpcBlood.Resolve(puppet, muscle, attack.collider, out BloodKind resolvedKind);
 		BloodKind kind = bloodKind ?? resolvedKind;
-		bool hit = health.isOrganic || hasBloodSurface || partBlood;
+		bool bleeds = health.isOrganic || hasBloodSurface || partBlood;
 		// Parts that don't bleed still pass for blunt and piercing hits, so bruises, exit holes
 		// and fractures can happen without blood.
-		if (!hit && attack.attackType != AttackType.Blunt && attack.attackType != AttackType.Piercing) return false;
+		if (!bleeds && attack.attackType != AttackType.Blunt && attack.attackType != AttackType.Piercing) return false;
 		int id = puppet.GetInstanceID();
 		if (!_actors.TryGetValue(id, out Actor? actor)) {
 			// At the MaxNpcs limit, the least recently touched actor is dropped and its
@@ -102,7 +102,7 @@ public sealed class NpcInjuries {
 		LastAttackType = attack.attackType.ToString();
 		// The seed travels with the network hit so peers draw the same random spray and wound
 		// shapes.
-		int hit_seed = seed ?? System.Random.Shared.Next();
+		int hitSeed = seed ?? System.Random.Shared.Next();
 		Vector3 dir = Finite(attack.direction) && attack.direction.sqrMagnitude > 0.001f
 			? attack.direction.normalized : -muscle.transform.forward;
 		Vector3 normal = Finite(attack.normal) && attack.normal.sqrMagnitude > 0.001f
@@ -119,8 +119,8 @@ public sealed class NpcInjuries {
 		LastOrgan = resolvedOrgan;
 		if (exit != null && wounding) ExitHits++;
 		if (wounding && Settings.Blood.Value) {
-			if (hit) {
-				_blood.WoundSpray(point, exit, dir, normal, attack.damage, id, hit_seed, kind, resolvedOrgan);
+			if (bleeds) {
+				_blood.WoundSpray(point, exit, dir, normal, attack.damage, id, hitSeed, kind, resolvedOrgan);
 				AddWound(actor, muscle.transform, point, kind, resolvedOrgan, exit);
 			}
 			if (attack.attackType is AttackType.Piercing or AttackType.Blunt) {
@@ -133,10 +133,10 @@ public sealed class NpcInjuries {
 				if (attack.attackType == AttackType.Piercing) {
 					CrimsonMod.Instance?.Wounds.Hit(puppet.gameObject, targetRoot, visual, null,
 						ToVisualPoint(point), ToVisualDirection(normal), ToVisualDirection(dir),
-						exit == null ? null : ToVisualPoint(exit.Value), hit_seed, kind);
+						exit == null ? null : ToVisualPoint(exit.Value), hitSeed, kind);
 				} else {
 					CrimsonMod.Instance?.Wounds.BruiseHit(puppet.gameObject, targetRoot, visual, null,
-						ToVisualPoint(point), ToVisualDirection(normal), hit_seed);
+						ToVisualPoint(point), ToVisualDirection(normal), hitSeed);
 				}
 			}
 		}
@@ -161,7 +161,7 @@ public sealed class NpcInjuries {
 			if (acc >= Settings.BreakThreshold.Value && !actor.Fractures.ContainsKey(index)) Break(actor, muscle, index, point);
 		}
 		if (!remote && wounding)
-			NetworkEffects.Hit(puppet, index, point, dir, normal, attack.damage, (int)attack.attackType, hit_seed, kind, resolvedOrgan, exit);
+			NetworkEffects.Hit(puppet, index, point, dir, normal, attack.damage, (int)attack.attackType, hitSeed, kind, resolvedOrgan, exit);
 		return true;
 	}
 

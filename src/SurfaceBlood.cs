@@ -131,11 +131,11 @@ public sealed class SurfaceBlood
                 // and Y+1. A diagonal neighbour needs both of its bits. Those neighbours are
                 // reshaped because their mesh samples heights across the shared edge.
                 var edges = tile.Field.DirtyEdges;
-                if (edges != 0) for (var dx = -1; dx <= 1; ++dx) for (var dy = -1; dy <= 1; ++dy)
+                if (edges != 0) for (var dy = -1; dy <= 1; ++dy) for (var dx = -1; dx <= 1; ++dx)
                     {
                         if (dx == 0 && dy == 0) continue;
-                        if (dy < 0 && (edges & 1) == 0 || dy > 0 && (edges & 2) == 0 || dx < 0 && (edges & 4) == 0 || dx > 0 && (edges & 8) == 0) continue;
-                        if (_tiles.TryGetValue(tile.Key with { X = tile.Key.X + dy, Y = tile.Key.Y + dx }, out var near))
+                        if (dx < 0 && (edges & 1) == 0 || dx > 0 && (edges & 2) == 0 || dy < 0 && (edges & 4) == 0 || dy > 0 && (edges & 8) == 0) continue;
+                        if (_tiles.TryGetValue(tile.Key with { X = tile.Key.X + dx, Y = tile.Key.Y + dy }, out var near))
                         { near.ShapeDirty = true; Queue(near); }
                     }
             }
@@ -384,8 +384,8 @@ public sealed class SurfaceBlood
         var position = transform.position;
         var world = position + rotation * local;
         var normal = rotation * tile.Normal;
-        Vector3 exact = default, best = default;
-        var exactRecovery = float.MaxValue;
+        Vector3 exact = default, bestNormal = default;
+        var bestDistance = float.MaxValue;
         for (var side = 0; side < 2; ++side)
         {
             var sign = side == 0 ? 1 : -1;
@@ -396,19 +396,19 @@ public sealed class SurfaceBlood
                 Mathf.Abs(Vector3.Dot(hit.normal, normal)) >= .16f)
             {
                 var candidate = (hit.point - world).sqrMagnitude;
-                if (candidate < exactRecovery)
+                if (candidate < bestDistance)
                 {
-                    exactRecovery = candidate;
+                    bestDistance = candidate;
                     exact = hit.point;
                     // The normal is flipped to face the plane normal's side, so lift always points
                     // the same way.
-                    best = Vector3.Dot(hit.normal, normal) < 0 ? -hit.normal : hit.normal;
+                    bestNormal = Vector3.Dot(hit.normal, normal) < 0 ? -hit.normal : hit.normal;
                 }
             }
         }
         // Fallback: the closest collider point to a spot 0.22 above the plane. It is used only
         // when the gap is 0.005–0.26 and points along the normal.
-        if (exactRecovery == float.MaxValue)
+        if (bestDistance == float.MaxValue)
         {
             var bridged = world + normal * .22f;
             var closest = tile.Collider.ClosestPoint(bridged);
@@ -422,15 +422,15 @@ public sealed class SurfaceBlood
                 return null;
             }
             exact = closest;
-            best = delta / gap;
-            if (Vector3.Dot(best, normal) < 0) best = -best;
+            bestNormal = delta / gap;
+            if (Vector3.Dot(bestNormal, normal) < 0) bestNormal = -bestNormal;
         }
         int index = y * 97 + x;
         // Lifts the base vertex 0.002 off the surface so the stain does not z-fight with it.
-        tile.BaseVertices[index] = NetworkEffects.N(transform.InverseTransformPoint(exact + best * .002f));
-        tile.Lift[index] = NetworkEffects.N(transform.InverseTransformVector(best));
+        tile.BaseVertices[index] = NetworkEffects.N(transform.InverseTransformPoint(exact + bestNormal * .002f));
+        tile.Lift[index] = NetworkEffects.N(transform.InverseTransformVector(bestNormal));
         var inverse = Quaternion.Inverse(rotation);
-        return new Core.SurfacePoint(NetworkEffects.N(inverse * (exact - position)), NetworkEffects.N(inverse * best));
+        return new Core.SurfacePoint(NetworkEffects.N(inverse * (exact - position)), NetworkEffects.N(inverse * bestNormal));
     }
 
     /// <summary>
@@ -475,7 +475,7 @@ public sealed class SurfaceBlood
         var o = triangles.Count > 0 ? tile.BaseVertices[triangles[0]] : default;
         // Heights for the relief sampler. Reads beyond the tile use the neighbour tile's density,
         // with height computed from wetness only and no grain or rim. A missing neighbour gives 0.
-        var density = new Func<int, int, float>((x, y) =>
+        var heightAt = new Func<int, int, float>((x, y) =>
         {
             if (x >= 0 && x < 256 && y >= 0 && y < 256) return tile.Heights[y * 256 + x];
             int nx = x < 0 ? -1 : x < 256 ? 0 : 1, ny = y < 0 ? -1 : y < 256 ? 0 : 1;
@@ -486,13 +486,12 @@ public sealed class SurfaceBlood
             var d = neighbor.Field.Density[i];
             return BloodRelief.Height(d, BloodField.Wetness(now, neighbor.Field.FreshAt[i], Settings.DrySeconds.Value, d));
         });
-        var verts = tile.BaseVertices;
         for (var y = 0; y < 97; ++y) for (var x = 0; x < 97; ++x)
             {
                 var i = y * 97 + x;
                 if (!tile.Projection.Valid(i)) { tile.Vertices[i] = new UnityEngine.Vector3(o.X, o.Y, o.Z); continue; }
-                var surface = BloodRelief.Sample(x / 96f, y / 96f, density);
-                var lift = verts[i] + tile.Lift[i] * surface;
+                var height = BloodRelief.Sample(x / 96f, y / 96f, heightAt);
+                var lift = tile.BaseVertices[i] + tile.Lift[i] * height;
                 tile.Vertices[i] = new UnityEngine.Vector3(lift.X, lift.Y, lift.Z);
             }
         tile.Mesh.vertices = tile.Vertices;

@@ -40,12 +40,12 @@ internal static class BulletMark
         // Rejects degenerate triangles, and triangles whose face normal is more than about 72.5°
         // from the mark normal on either side (|cos| < 0.3).
         if (cross.LengthSquared() < 1e-14f || MathF.Abs(cross.Z) < cross.Length() * 0.3f) return false;
-        var surface = frame.Radius;
-        var depth = surface * 0.3f;
+        var radius = frame.Radius;
+        var depth = radius * 0.3f;
         // Tests overlap with a box in frame space that spans ±Radius across the surface and
         // ±0.3·Radius along the normal. For example, a 0.02 mark gives ±0.006 along the normal.
-        return MathF.Min(a.X, MathF.Min(b.X, c.X)) <= surface && MathF.Max(a.X, MathF.Max(b.X, c.X)) >= -surface
-            && MathF.Min(a.Y, MathF.Min(b.Y, c.Y)) <= surface && MathF.Max(a.Y, MathF.Max(b.Y, c.Y)) >= -surface
+        return MathF.Min(a.X, MathF.Min(b.X, c.X)) <= radius && MathF.Max(a.X, MathF.Max(b.X, c.X)) >= -radius
+            && MathF.Min(a.Y, MathF.Min(b.Y, c.Y)) <= radius && MathF.Max(a.Y, MathF.Max(b.Y, c.Y)) >= -radius
             && MathF.Min(a.Z, MathF.Min(b.Z, c.Z)) <= depth && MathF.Max(a.Z, MathF.Max(b.Z, c.Z)) >= -depth;
     }
 

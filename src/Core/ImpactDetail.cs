@@ -30,19 +30,19 @@ namespace Crimson.Core
             }
             // The uint cast keeps negative seeds from giving a negative remainder: seed -1 becomes
             // 4294967295, whose remainder mod 3 is 0, giving two satellites.
-            var objects = new Satellite[2 + (int)((uint)seed % 3)];
-            for (int index = 0; index < objects.Length; index++)
+            var satellites = new Satellite[2 + (int)((uint)seed % 3)];
+            for (int index = 0; index < satellites.Length; index++)
             {
                 float theta = Next() * MathF.PI * 2f;
                 float distance = .72f + Next() * .32f;
-                objects[index] = new(
+                satellites[index] = new(
                     MathF.Cos(theta) * distance,
                     MathF.Sin(theta) * distance,
                     .065f + Next() * .07f,
                     1.05f + Next() * .65f,
                     theta + (Next() - .5f) * .65f);
             }
-            return objects;
+            return satellites;
         }
 
         /// <summary>
@@ -59,22 +59,22 @@ namespace Crimson.Core
                 random ^= random << 5;
                 return (random & 0x00ffffff) / 16777216f;
             }
-            var objects = new Satellite[6 + (int)((uint)seed % 7)];
-            for (int index = 0; index < objects.Length; index++)
+            var satellites = new Satellite[6 + (int)((uint)seed % 7)];
+            for (int index = 0; index < satellites.Length; index++)
             {
                 // Every third speck (index 0, 3, 6, ...) may take any direction. The rest fall
                 // within ±.75 rad of angle 0, so most of the spray leans toward +x.
                 float theta = index % 3 == 0 ? Next() * MathF.PI * 2f : (Next() * 2f - 1f) * .75f;
                 float distance = 1f + Next() * 1.15f;
                 float aim = theta + (Next() - .5f) * .8f;
-                objects[index] = new(
+                satellites[index] = new(
                     MathF.Cos(theta) * distance,
                     MathF.Sin(theta) * distance,
                     .008f + MathF.Pow(Next(), 2.8f) * .12f,
                     1f + Next() * 1.3f,
                     aim);
             }
-            return objects;
+            return satellites;
         }
 
         /// <summary>
