@@ -418,7 +418,7 @@ public sealed class BloodSimulation
             foreach (var drop in _drops)
             {
                 if ((byte)drop.Kind != kind) continue;
-                DropletShape.Transform(NetworkEffects.N(drop.Position), NetworkEffects.N(drop.Velocity), drop.VisualSize, _dropVertices, _dropNormals);
+                DropletShape.Transform(NetworkEffects.ToNumerics(drop.Position), NetworkEffects.ToNumerics(drop.Velocity), drop.VisualSize, _dropVertices, _dropNormals);
                 var vertexBase = written++ * DropletShape.Vertices.Length;
             for (var i = 0; i < DropletShape.Vertices.Length; i++)
             {

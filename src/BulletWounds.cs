@@ -85,7 +85,7 @@ internal sealed class BulletWounds
                 // Triangles are read only on the first bake. A swapped sharedMesh is caught
                 // elsewhere by comparing it with Original.
                 if(Revision==0)Indices=Snapshot.triangles.ToArray();
-                for(int i=0;i<World.Length;i++)World[i]=Vector3.Transform(NetworkEffects.N(vertices[i]),current);
+                for(int i=0;i<World.Length;i++)World[i]=Vector3.Transform(NetworkEffects.ToNumerics(vertices[i]),current);
                 var normals=Snapshot.normals;
                 if(normals.Length==World.Length)
                 {
@@ -93,7 +93,7 @@ internal sealed class BulletWounds
                     // the inverse is the inverse-transpose that keeps normals perpendicular under
                     // non-uniform scale.
                     var normalTransform=Matrix4x4.Transpose(Inverse);
-                    for(int i=0;i<WorldNormals.Length;i++){var n=Vector3.TransformNormal(NetworkEffects.N(normals[i]),normalTransform);WorldNormals[i]=n.LengthSquared()>1e-12f?Vector3.Normalize(n):Vector3.Zero;}
+                    for(int i=0;i<WorldNormals.Length;i++){var n=Vector3.TransformNormal(NetworkEffects.ToNumerics(normals[i]),normalTransform);WorldNormals[i]=n.LengthSquared()>1e-12f?Vector3.Normalize(n):Vector3.Zero;}
                 }
                 else
                 {
@@ -148,7 +148,7 @@ internal sealed class BulletWounds
             // A new mark has Revision 0 while a refreshed pose is at least 1, so the first Refit
             // always runs.
             if(Revision==Pose.Revision)return;
-            var liveAnchorNormal=Request.Anchor?NetworkEffects.N(Request.Anchor.TransformDirection(SurfaceNormalLocal).normalized):Vector3.UnitY;
+            var liveAnchorNormal=Request.Anchor?NetworkEffects.ToNumerics(Request.Anchor.TransformDirection(SurfaceNormalLocal).normalized):Vector3.UnitY;
             for(int i=0;i<Binding.Length;i++)
             {
                 Vector3 n=Binding[i].Normal(Pose.World,Pose.WorldNormals);
@@ -163,7 +163,7 @@ internal sealed class BulletWounds
                 var p=Binding[i].Position(Pose.World)+n*(Clearance+height);
                 // Go is a child of the renderer at identity local pose, so renderer-local
                 // coordinates are also the patch's mesh coordinates.
-                Vertices[i]=NetworkEffects.U(Vector3.Transform(p,Pose.Inverse));Normals[i]=NetworkEffects.U(Pose.ToLocalNormal(n));
+                Vertices[i]=NetworkEffects.ToUnity(Vector3.Transform(p,Pose.Inverse));Normals[i]=NetworkEffects.ToUnity(Pose.ToLocalNormal(n));
             }
             // Bounds are recomputed because the vertices move every refit, and stale bounds would
             // misplace culling.
@@ -234,7 +234,7 @@ internal sealed class BulletWounds
         if(_pending.Count>=48){Skipped++;LastResult="mark queue full";return;}
         // A normal with sqrMagnitude below 0.001, which is a length under about 0.032, is rejected
         // along with non-finite values.
-        if(!FaceSurface.Finite(NetworkEffects.N(point))||!FaceSurface.Finite(NetworkEffects.N(normal))||normal.sqrMagnitude<.001f){Skipped++;LastResult="invalid hit point or normal";return;}
+        if(!FaceSurface.Finite(NetworkEffects.ToNumerics(point))||!FaceSurface.Finite(NetworkEffects.ToNumerics(normal))||normal.sqrMagnitude<.001f){Skipped++;LastResult="invalid hit point or normal";return;}
         _pending.Enqueue(new(owner,root,anchor,rig,anchor.InverseTransformPoint(point),anchor.InverseTransformDirection(normal),seed,kind,style,exit,Time.time));
         LastResult=style==CharacterMarkStyle.Bruise?"bruise queued":"bullet mark queued";
     }
@@ -393,8 +393,8 @@ internal sealed class BulletWounds
         var normalWorld=request.Anchor.TransformDirection(request.Normal).normalized;
         // The rays start 0.12 outside the surface and travel 0.24, so they cover 0.12 on either
         // side of the hit.
-        var origin=NetworkEffects.N(centerWorld+normalWorld*.12f);
-        var rayDirection=NetworkEffects.N(-normalWorld);
+        var origin=NetworkEffects.ToNumerics(centerWorld+normalWorld*.12f);
+        var rayDirection=NetworkEffects.ToNumerics(-normalWorld);
         Pose? best=null;
         Vector3 center=default;Vector3 centerNormal=default;float bestDistance=float.MaxValue;int bestTriangle=-1;
         var createdPoses=new List<Pose>();
@@ -424,16 +424,16 @@ internal sealed class BulletWounds
                 // candidate.
                 for(int i=0;i<faces.Length;i++)faces[i]=new(pose.World[pose.Indices[i*3]],pose.World[pose.Indices[i*3+1]],pose.World[pose.Indices[i*3+2]]);
                 bool hit=FaceSurface.Raycast(faces,origin,rayDirection,.24f,out var exactPoint,out var exactNormal,out int exactTriangle);
-                float exactDistance=hit?Vector3.DistanceSquared(NetworkEffects.N(centerWorld),exactPoint):float.MaxValue;
+                float exactDistance=hit?Vector3.DistanceSquared(NetworkEffects.ToNumerics(centerWorld),exactPoint):float.MaxValue;
                 // Probe both sides of the surface: entry wounds are reached from outside, exit wounds from inside.
-                var reversedOrigin=NetworkEffects.N(centerWorld-normalWorld*.12f);
-                if(FaceSurface.Raycast(faces,reversedOrigin,NetworkEffects.N(normalWorld),.24f,out var reversedPoint,out var reversedNormal,out int reversedTriangle))
-                {float d=Vector3.DistanceSquared(NetworkEffects.N(centerWorld),reversedPoint);if(!hit||d<exactDistance){hit=true;exactPoint=reversedPoint;exactNormal=reversedNormal;exactTriangle=reversedTriangle;exactDistance=d;}}
+                var reversedOrigin=NetworkEffects.ToNumerics(centerWorld-normalWorld*.12f);
+                if(FaceSurface.Raycast(faces,reversedOrigin,NetworkEffects.ToNumerics(normalWorld),.24f,out var reversedPoint,out var reversedNormal,out int reversedTriangle))
+                {float d=Vector3.DistanceSquared(NetworkEffects.ToNumerics(centerWorld),reversedPoint);if(!hit||d<exactDistance){hit=true;exactPoint=reversedPoint;exactNormal=reversedNormal;exactTriangle=reversedTriangle;exactDistance=d;}}
                 // With no hit, or a hit farther than 0.18 (0.0324 = 0.18²), the nearest-triangle
                 // search within 0.18 is tried. Its result replaces the hit only when it is closer.
                 if(!hit||exactDistance>.03240f)
-                if(NearestSurface(faces,NetworkEffects.N(centerWorld),NetworkEffects.N(normalWorld),.18f,out var nearest,out var nearestNormal,out int nearestTriangle))
-                {float d=Vector3.DistanceSquared(NetworkEffects.N(centerWorld),nearest);if(!hit||d<exactDistance){hit=true;exactPoint=nearest;exactNormal=nearestNormal;exactTriangle=nearestTriangle;exactDistance=d;}}
+                if(NearestSurface(faces,NetworkEffects.ToNumerics(centerWorld),NetworkEffects.ToNumerics(normalWorld),.18f,out var nearest,out var nearestNormal,out int nearestTriangle))
+                {float d=Vector3.DistanceSquared(NetworkEffects.ToNumerics(centerWorld),nearest);if(!hit||d<exactDistance){hit=true;exactPoint=nearest;exactNormal=nearestNormal;exactTriangle=nearestTriangle;exactDistance=d;}}
                 // Only a strictly closer surface replaces the current winner across renderers.
                 if(!hit||exactDistance>=bestDistance)continue;
                 bestDistance=exactDistance;best=pose;center=exactPoint;centerNormal=exactNormal;bestTriangle=exactTriangle;
@@ -466,7 +466,7 @@ internal sealed class BulletWounds
                 go=new GameObject("Crimson bullet wound");go.layer=best.Source.gameObject.layer;go.transform.SetParent(best.Source.transform,false);
                 go.AddComponent<MeshFilter>().sharedMesh=mesh;
                 var renderer=go.AddComponent<MeshRenderer>();renderer.sharedMaterial=Material(request.Style,request.Kind,request.Seed&7,request.Exit);renderer.shadowCastingMode=ShadowCastingMode.Off;renderer.receiveShadows=true;
-                var normal=NetworkEffects.U(centerNormal).normalized;
+                var normal=NetworkEffects.ToUnity(centerNormal).normalized;
                 var mark=new Mark{Request=request,Pose=best,Binding=binding,Vertices=verts,Normals=new UnityEngine.Vector3[verts.Length],Mesh=mesh,Go=go,Renderer=renderer,LocalCenter=localCenter,SurfaceNormalLocal=request.Anchor.InverseTransformDirection(normal).normalized};
                 // Refit fills the zeroed vertices and the normals before the mark is first drawn.
                 mark.Refit();_marks.Add(mark);LastResult=request.Style==CharacterMarkStyle.Bruise?"bruise created":"bullet mark created";

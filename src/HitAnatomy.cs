@@ -40,10 +40,10 @@ static class HitAnatomy
     private static Organ Torso(Transform hips, Transform head, Transform left, Transform right, Vector3 entry, Vector3 end)
     {
         if (!hips || !head || !left || !right) return Organ.Unknown;
-        var origin = NetworkEffects.N(hips.position);
-        if (!HitBleeding.TryFrame(origin, NetworkEffects.N(head.position), NetworkEffects.N(right.position - left.position), out var up, out var side, out var forward, out var height))
+        var origin = NetworkEffects.ToNumerics(hips.position);
+        if (!HitBleeding.TryFrame(origin, NetworkEffects.ToNumerics(head.position), NetworkEffects.ToNumerics(right.position - left.position), out var up, out var side, out var forward, out var height))
             return Organ.Unknown;
-        return HitBleeding.AlongPath(HitBleeding.BodyPoint(NetworkEffects.N(entry), origin, up, side, forward, height), HitBleeding.BodyPoint(NetworkEffects.N(end), origin, up, side, forward, height));
+        return HitBleeding.AlongPath(HitBleeding.BodyPoint(NetworkEffects.ToNumerics(entry), origin, up, side, forward, height), HitBleeding.BodyPoint(NetworkEffects.ToNumerics(end), origin, up, side, forward, height));
     }
     internal static bool Exit(Collider collider, Vector3 entry, Vector3 direction, out Vector3 exit)
     {
@@ -55,7 +55,7 @@ static class HitAnatomy
         direction = direction.normalized;
         var distance = Mathf.Clamp(width.magnitude + 0.1f, 0.1f, 6f);
         if (!collider.Raycast(new Ray(entry + direction * distance, -direction), out var backward, distance)) return false;
-        if (!HitBleeding.ValidExit(NetworkEffects.N(entry), NetworkEffects.N(backward.point), NetworkEffects.N(direction), NetworkEffects.N(backward.normal), distance)) return false;
+        if (!HitBleeding.ValidExit(NetworkEffects.ToNumerics(entry), NetworkEffects.ToNumerics(backward.point), NetworkEffects.ToNumerics(direction), NetworkEffects.ToNumerics(backward.normal), distance)) return false;
         exit = backward.point; return true;
     }
     internal static Vector3? NpcExit(Muscle muscle, Vector3 entry, Vector3 direction)

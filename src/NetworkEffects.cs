@@ -48,10 +48,10 @@ namespace Crimson
                 Blood = kind,
                 Organ = organ,
                 HasExit = exit.HasValue,
-                ExitPoint = exit.HasValue ? N(local.InverseTransformPoint(exit.Value)) : System.Numerics.Vector3.Zero,
-                Point = N(local.InverseTransformPoint(point)),
-                Direction = N(local.InverseTransformDirection(direction)),
-                Normal = N(local.InverseTransformDirection(normal)),
+                ExitPoint = exit.HasValue ? ToNumerics(local.InverseTransformPoint(exit.Value)) : System.Numerics.Vector3.Zero,
+                Point = ToNumerics(local.InverseTransformPoint(point)),
+                Direction = ToNumerics(local.InverseTransformDirection(direction)),
+                Normal = ToNumerics(local.InverseTransformDirection(normal)),
                 Amount = Mathf.Clamp(damage, 0, 500),
                 AttackType = attackType,
                 Seed = seed
@@ -61,11 +61,11 @@ namespace Crimson
         internal static void Splash(Vector3 point, Vector3 direction, Vector3 normal, float damage, int seed, BloodKind kind)
         {
             FirstWorld(EffectKind.Splash, point);
-            Send(new EffectPacket { Kind = EffectKind.Splash, Blood = kind, Point = N(point), Direction = N(direction), Normal = N(normal), Amount = Mathf.Clamp(damage, 0, 500), Seed = seed }, null);
+            Send(new EffectPacket { Kind = EffectKind.Splash, Blood = kind, Point = ToNumerics(point), Direction = ToNumerics(direction), Normal = ToNumerics(normal), Amount = Mathf.Clamp(damage, 0, 500), Seed = seed }, null);
         }
 
-        internal static void Crack(Il2CppSLZ.Marrow.PuppetMasta.PuppetMaster puppet, Vector3 point) => Send(new EffectPacket { Kind = EffectKind.Crack, Point = N(point) }, puppet);
-        internal static void Blast(Vector3 point, float radius) => Send(new EffectPacket { Kind = EffectKind.Blast, Point = N(point), Amount = Mathf.Clamp(radius, 0.1f, 100) }, null);
+        internal static void Crack(Il2CppSLZ.Marrow.PuppetMasta.PuppetMaster puppet, Vector3 point) => Send(new EffectPacket { Kind = EffectKind.Crack, Point = ToNumerics(point) }, puppet);
+        internal static void Blast(Vector3 point, float radius) => Send(new EffectPacket { Kind = EffectKind.Blast, Point = ToNumerics(point), Amount = Mathf.Clamp(radius, 0.1f, 100) }, null);
         internal static void LocalBlast(Vector3 point, float radius) { if (FirstWorld(EffectKind.Blast, point)) { CrimsonMod.Instance?.Audio.Explosion(point, radius); Blast(point, radius); } }
 
         internal static void PlayerHit(Il2CppSLZ.Marrow.RigManager rig, HumanBodyBones bone, Vector3 point, Vector3 direction, Vector3 normal, float damage, int seed, int attackType, Organ organ, Vector3? exit)
@@ -77,13 +77,13 @@ namespace Crimson
                 {
                     Kind = EffectKind.PlayerHit,
                     Muscle = (ushort)bone,
-                    Point = N(point),
+                    Point = ToNumerics(point),
                     AttackType = attackType,
                     Organ = organ,
                     HasExit = exit.HasValue,
-                    ExitPoint = exit.HasValue ? N(exit.Value) : System.Numerics.Vector3.Zero,
-                    Direction = N(direction),
-                    Normal = N(normal),
+                    ExitPoint = exit.HasValue ? ToNumerics(exit.Value) : System.Numerics.Vector3.Zero,
+                    Direction = ToNumerics(direction),
+                    Normal = ToNumerics(normal),
                     Amount = Mathf.Clamp(damage, 0, 500),
                     Seed = seed
                 }, rig);
@@ -108,32 +108,32 @@ namespace Crimson
                         {
                             var attack = new Il2CppSLZ.Marrow.Combat.Attack
                             {
-                                origin = muscle.transform.TransformPoint(U(packet.Point)),
-                                direction = muscle.transform.TransformDirection(U(packet.Direction)),
-                                normal = muscle.transform.TransformDirection(U(packet.Normal)),
+                                origin = muscle.transform.TransformPoint(ToUnity(packet.Point)),
+                                direction = muscle.transform.TransformDirection(ToUnity(packet.Direction)),
+                                normal = muscle.transform.TransformDirection(ToUnity(packet.Normal)),
                                 damage = packet.Amount,
                                 attackType = (Il2CppSLZ.Marrow.Data.AttackType)packet.AttackType
                             };
-                            mod.Npcs.Hit(navigation.health, packet.Muscle, attack, true, true, packet.Seed, packet.Blood, packet.Organ, packet.HasExit ? muscle.transform.TransformPoint(U(packet.ExitPoint)) : null);
+                            mod.Npcs.Hit(navigation.health, packet.Muscle, attack, true, true, packet.Seed, packet.Blood, packet.Organ, packet.HasExit ? muscle.transform.TransformPoint(ToUnity(packet.ExitPoint)) : null);
                             break;
                         }
                     }
                     break;
                 case EffectKind.Splash:
-                    if (!FirstWorld(EffectKind.Splash, U(packet.Point))) break;
-                    if (packet.Organ != 0 || packet.HasExit) mod.Blood.WoundSpray(U(packet.Point), packet.HasExit ? U(packet.ExitPoint) : null, U(packet.Direction), U(packet.Normal), packet.Amount, 0, packet.Seed, packet.Blood, packet.Organ);
-                    else mod.Blood.Spray(U(packet.Point), U(packet.Direction), U(packet.Normal), packet.Amount, 0, packet.Seed, packet.Blood, 1f);
+                    if (!FirstWorld(EffectKind.Splash, ToUnity(packet.Point))) break;
+                    if (packet.Organ != 0 || packet.HasExit) mod.Blood.WoundSpray(ToUnity(packet.Point), packet.HasExit ? ToUnity(packet.ExitPoint) : null, ToUnity(packet.Direction), ToUnity(packet.Normal), packet.Amount, 0, packet.Seed, packet.Blood, packet.Organ);
+                    else mod.Blood.Spray(ToUnity(packet.Point), ToUnity(packet.Direction), ToUnity(packet.Normal), packet.Amount, 0, packet.Seed, packet.Blood, 1f);
                     break;
                 case EffectKind.Crack:
-                    if (Settings.Breaks.Value) mod.Audio.Crack(U(packet.Point));
+                    if (Settings.Breaks.Value) mod.Audio.Crack(ToUnity(packet.Point));
                     break;
                 case EffectKind.Blast:
-                    if (FirstWorld(EffectKind.Blast, U(packet.Point))) mod.Audio.Explosion(U(packet.Point), packet.Amount);
+                    if (FirstWorld(EffectKind.Blast, ToUnity(packet.Point))) mod.Audio.Explosion(ToUnity(packet.Point), packet.Amount);
                     break;
             }
         }
 
-        internal static System.Numerics.Vector3 N(Vector3 v) => new(v.x, v.y, v.z);
-        internal static Vector3 U(System.Numerics.Vector3 v) => new(v.X, v.Y, v.Z);
+        internal static System.Numerics.Vector3 ToNumerics(Vector3 v) => new(v.x, v.y, v.z);
+        internal static Vector3 ToUnity(System.Numerics.Vector3 v) => new(v.X, v.Y, v.Z);
     }
 }

@@ -427,10 +427,10 @@ public sealed class SurfaceBlood
         }
         int index = y * 97 + x;
         // Lifts the base vertex 0.002 off the surface so the stain does not z-fight with it.
-        tile.BaseVertices[index] = NetworkEffects.N(transform.InverseTransformPoint(exact + bestNormal * .002f));
-        tile.Lift[index] = NetworkEffects.N(transform.InverseTransformVector(bestNormal));
+        tile.BaseVertices[index] = NetworkEffects.ToNumerics(transform.InverseTransformPoint(exact + bestNormal * .002f));
+        tile.Lift[index] = NetworkEffects.ToNumerics(transform.InverseTransformVector(bestNormal));
         var inverse = Quaternion.Inverse(rotation);
-        return new Core.SurfacePoint(NetworkEffects.N(inverse * (exact - position)), NetworkEffects.N(inverse * bestNormal));
+        return new Core.SurfacePoint(NetworkEffects.ToNumerics(inverse * (exact - position)), NetworkEffects.ToNumerics(inverse * bestNormal));
     }
 
     /// <summary>
@@ -446,10 +446,10 @@ public sealed class SurfaceBlood
         var world = position + rotation * local;
         var normal = rotation * tile.Normal;
         int index = y * 97 + x;
-        tile.BaseVertices[index] = NetworkEffects.N(transform.InverseTransformPoint(world + normal * .002f));
-        tile.Lift[index] = NetworkEffects.N(transform.InverseTransformVector(normal));
+        tile.BaseVertices[index] = NetworkEffects.ToNumerics(transform.InverseTransformPoint(world + normal * .002f));
+        tile.Lift[index] = NetworkEffects.ToNumerics(transform.InverseTransformVector(normal));
         var inverse = Quaternion.Inverse(rotation);
-        return new Core.SurfacePoint(NetworkEffects.N(inverse * (world - position)), NetworkEffects.N(inverse * normal));
+        return new Core.SurfacePoint(NetworkEffects.ToNumerics(inverse * (world - position)), NetworkEffects.ToNumerics(inverse * normal));
     }
 
     private bool RaiseSurface(Tile tile, float now)

@@ -58,8 +58,8 @@ internal sealed class Loopback : ICrimsonNetwork
         if (!EffectPacket.TryDecode(packet.Encode(), out var received) || !_window.Accept(received, Time.unscaledTime)) { Rejected++; return; }
         Replayed++;
         if (received.Kind == EffectKind.PlayerHit)
-            CrimsonMod.Instance?.Players.Apply(_rig, (HumanBodyBones)received.Muscle, NetworkEffects.U(received.Point), NetworkEffects.U(received.Direction), NetworkEffects.U(received.Normal),
-                received.Amount, true, received.Seed, Sender, (AttackType)received.AttackType, received.Organ, received.HasExit ? NetworkEffects.U(received.ExitPoint) : null);
+            CrimsonMod.Instance?.Players.Apply(_rig, (HumanBodyBones)received.Muscle, NetworkEffects.ToUnity(received.Point), NetworkEffects.ToUnity(received.Direction), NetworkEffects.ToUnity(received.Normal),
+                received.Amount, true, received.Seed, Sender, (AttackType)received.AttackType, received.Organ, received.HasExit ? NetworkEffects.ToUnity(received.ExitPoint) : null);
         else if (received.Kind != EffectKind.Begin)
             NetworkEffects.Apply(received, received.Entity < _puppets.Count ? _puppets[received.Entity] : null);
     }
