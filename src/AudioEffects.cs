@@ -58,7 +58,7 @@ public sealed class AudioEffects
 
     static AudioClip Clip(string name, float[] samples)
     {
-        var clip = AudioClip.Create(name, samples.Length, 1, 24000, false);
+        var clip = AudioClip.Create(name, samples.Length, 1, SoundBank.SampleRate, false);
         clip.SetData(samples, 0);
         UnityEngine.Object.DontDestroyOnLoad(clip);
         return clip;

@@ -372,7 +372,7 @@ public sealed class BloodSimulation
             // One material per BloodKind value 0 to 3; the material index is also the submesh
             // index used in DrawDrops.
             _materials[kind] = BloodMaterial.SolidDroplet();
-            var appearance = BloodAppearance.Sample(1f, 1f, 1f, BloodPalette.Color((BloodKind)(byte)kind), 0f);
+            var appearance = BloodAppearance.Sample(1f, 1f, 1f, BloodPalette.Color((BloodKind)kind), 0f);
             BloodMaterial.Tint(_materials[kind], new Color(appearance.Red, appearance.Green, appearance.Blue));
         }
         _go.AddComponent<MeshFilter>().sharedMesh = _mesh;

@@ -284,7 +284,7 @@ internal sealed class BulletWounds
         var request=_pending.Dequeue();
         if(!Alive(request)||Time.time-request.Created>2){LastResult="request expired or owner unavailable";return;}
         // Caps are 192 marks in total and 24 per owner per style.
-        if(_marks.Count>=192||_marks.Count(m=>m.Request.Owner==request.Owner&&m.Request.Style==request.Style)>=24){Skipped++;LastResult="mark limit reached";return;}
+        if(_marks.Count>=BulletMark.MaxMarks||_marks.Count(m=>m.Request.Owner==request.Owner&&m.Request.Style==request.Style)>=BulletMark.PerActor){Skipped++;LastResult="mark limit reached";return;}
         try{if(!Create(request))Skipped++;}
         catch(Exception e){Skipped++;LastResult="fitting error: "+e.GetType().Name;CrimsonMod.Report("bullet wound fitting",e);}
     }
@@ -487,12 +487,12 @@ internal sealed class BulletWounds
     private Material Material(CharacterMarkStyle style,BloodKind kind,int variant,bool exit)
     {
         if(_materials.TryGetValue((style,kind,variant,exit),out var m))return m.Item2;
-        var colors=new Color32[128*128];
+        var colors=new Color32[BulletMark.TextureSize*BulletMark.TextureSize];
         // Sampling at x/127 and y/127 puts the outer texels exactly at 0 and 1 on each axis.
-        for(int y=0;y<128;y++)for(int x=0;x<128;x++){
+        for(int y=0;y<BulletMark.TextureSize;y++)for(int x=0;x<BulletMark.TextureSize;x++){
             var sample=style==CharacterMarkStyle.Bruise?BruiseMark.Sample(x/127f,y/127f,variant):BulletMark.Sample(x/127f,y/127f,variant,kind,exit);
-            colors[y*128+x]=new((byte)(255*sample.Red),(byte)(255*sample.Green),(byte)(255*sample.Blue),(byte)(255*sample.Alpha));}
-        var tex=new Texture2D(128,128,TextureFormat.RGBA32,false){name=style==CharacterMarkStyle.Bruise?"Crimson bruise":"Crimson puncture",wrapMode=TextureWrapMode.Clamp,filterMode=FilterMode.Bilinear};
+            colors[y*BulletMark.TextureSize+x]=new((byte)(255*sample.Red),(byte)(255*sample.Green),(byte)(255*sample.Blue),(byte)(255*sample.Alpha));}
+        var tex=new Texture2D(BulletMark.TextureSize,BulletMark.TextureSize,TextureFormat.RGBA32,false){name=style==CharacterMarkStyle.Bruise?"Crimson bruise":"Crimson puncture",wrapMode=TextureWrapMode.Clamp,filterMode=FilterMode.Bilinear};
         tex.SetPixels32(colors);tex.Apply(false,false);
         // A render queue of 3002 draws after Unity's default transparent queue of 3000. Smoothness
         // is set under both common property names.

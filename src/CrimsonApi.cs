@@ -23,7 +23,7 @@ public static class CrimsonApi
 [HarmonyPatch(typeof(SubBehaviourHealth), nameof(SubBehaviourHealth.TakeDamage))]
 static class DamagePatch
 {
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     static void Prefix(SubBehaviourHealth __instance, int m, Attack attack)
     {
         if (CrimsonMod.Instance == null) return;
@@ -35,7 +35,7 @@ static class DamagePatch
 [HarmonyPatch(typeof(MuscleCollisionBroadcaster), nameof(MuscleCollisionBroadcaster.ReceiveAttack))]
 static class NpcContactPatch
 {
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     static void Prefix(MuscleCollisionBroadcaster __instance, Attack attack) => CrimsonMod.Instance?.Contact(__instance, attack);
 }
 

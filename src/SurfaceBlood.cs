@@ -85,7 +85,7 @@ public sealed class SurfaceBlood
     {
         // Expiry runs first, then splitting, then per-tile stamping, then at most one refresh from
         // the dirty queue and at most two refreshes in total.
-        _projectionBudget = 512;
+        _projectionBudget = BloodProjection.RaysPerFrame;
         // Walks backwards because Remove deletes from _order.
         for (int i = _order.Count - 1; i >= 0; --i)
         {
@@ -195,8 +195,8 @@ public sealed class SurfaceBlood
         // Worked example: x = 0.1, major = 0.2, Impact style, so reach = 0.46. minX =
         // floor(−0.36/0.8) = −1 and maxX = floor(0.56/0.8) = 0, so two columns are stamped.
         var reach = major * (style == BloodStampStyle.Impact ? 2.3f : 1.5f);
-        var minX = Mathf.FloorToInt((x - reach) / 0.8f); var maxX = Mathf.FloorToInt((x + reach) / 0.8f);
-        var minY = Mathf.FloorToInt((y - reach) / 0.8f); var maxY = Mathf.FloorToInt((y + reach) / 0.8f);
+        var minX = Mathf.FloorToInt((x - reach) / BloodField.Extent); var maxX = Mathf.FloorToInt((x + reach) / BloodField.Extent);
+        var minY = Mathf.FloorToInt((y - reach) / BloodField.Extent); var maxY = Mathf.FloorToInt((y + reach) / BloodField.Extent);
         for (var ty = minY; ty <= maxY; ++ty) for (var tx = minX; tx <= maxX; ++tx)
         {
             // Cells past the cap are counted and dropped one by one, so a large splash can be
@@ -205,7 +205,7 @@ public sealed class SurfaceBlood
             var key = new Key(s.Surface.GetInstanceID(), sx, sy, sz, plane, tx, ty);
             // CenterX/CenterY are the stamp centre relative to this cell's origin.
             _tilePending.Enqueue(new TileStamp(key, s.Surface, normal, u, v, Vector3.Dot(point, normal),
-                                               x - tx * 0.8f, y - ty * 0.8f, major, minor,
+                                               x - tx * BloodField.Extent, y - ty * BloodField.Extent, major, minor,
                                                angle, s.Amount, s.Seed, s.Kind, style));
         }
     }
@@ -220,16 +220,16 @@ public sealed class SurfaceBlood
         tile.Go.layer = 2;
         tile.Go.transform.SetParent(stamp.Surface.transform, false);
         // One UV per vertex of the 97×97 grid, spanning 0–1 across the tile.
-        var uvs = new UnityEngine.Vector2[97 * 97];
-        for (var y = 0; y < 97; ++y) for (var x = 0; x < 97; ++x)
-                uvs[y * 97 + x] = new UnityEngine.Vector2(x / 96f, y / 96f);
+        var uvs = new UnityEngine.Vector2[BloodRelief.VertexCount];
+        for (var y = 0; y < BloodRelief.Side; ++y) for (var x = 0; x < BloodRelief.Side; ++x)
+                uvs[y * BloodRelief.Side + x] = new UnityEngine.Vector2(x / (float)BloodRelief.Cells, y / (float)BloodRelief.Cells);
         tile.Mesh = new Mesh { name = "Crimson raised liquid surface" };
         tile.Mesh.MarkDynamic();
         tile.Mesh.vertices = tile.Vertices;
         tile.Mesh.uv = uvs;
         // No triangles until a projection pass has fitted the surface.
         tile.Mesh.triangles = Array.Empty<int>();
-        tile.Texture = new Texture2D(256, 256, TextureFormat.RGBA32, true)
+        tile.Texture = new Texture2D(BloodField.Side, BloodField.Side, TextureFormat.RGBA32, true)
         {
             name = "Crimson detailed density field",
             wrapMode = TextureWrapMode.Clamp,
@@ -240,8 +240,8 @@ public sealed class SurfaceBlood
         tile.Texture.Apply(true, false);
         tile.Material = BloodMaterial.Create(tile.Texture, false);
         // Both maps are created as linear, so their channels are read as data rather than colour.
-        tile.WetMap = new Texture2D(256, 256, TextureFormat.RGBA32, true, true);
-        tile.NormalMap = new Texture2D(256, 256, TextureFormat.RGBA32, true, true);
+        tile.WetMap = new Texture2D(BloodField.Side, BloodField.Side, TextureFormat.RGBA32, true, true);
+        tile.NormalMap = new Texture2D(BloodField.Side, BloodField.Side, TextureFormat.RGBA32, true, true);
         tile.WetMap.wrapMode = tile.NormalMap.wrapMode = TextureWrapMode.Clamp;
         tile.WetMap.filterMode = tile.NormalMap.filterMode = FilterMode.Trilinear;
         // The wet map's alpha supplies smoothness through the metallic-gloss slot. The map is only
@@ -282,17 +282,17 @@ public sealed class SurfaceBlood
             }
             var wet = BloodField.Wetness(now, tile.Field.FreshAt[i], Settings.DrySeconds.Value, density);
             tile.WasWet |= wet > 0;
-            int cy = i / 256, cx = i % 256;
+            int cy = i / BloodField.Side, cx = i % BloodField.Side;
             // Grain coordinates run continuously across neighbouring tiles, so the grain pattern
             // has no seam at cell edges.
-            var wx = (tile.Key.X * 256 + cx) * 128f / 256f;
-            var wy = (tile.Key.Y * 256 + cy) * 128f / 256f;
+            var wx = (tile.Key.X * BloodField.Side + cx) * 128f / BloodField.Side;
+            var wy = (tile.Key.Y * BloodField.Side + cy) * 128f / BloodField.Side;
             // Neighbours are clamped at the tile border, so edge texels compare against
             // themselves.
-            var left = tile.Field.Density[cy * 256 + Math.Max(0, cx - 1)];
-            var right = tile.Field.Density[cy * 256 + Math.Min(255, cx + 1)];
-            var below = tile.Field.Density[Math.Max(0, cy - 1) * 256 + cx];
-            var above = tile.Field.Density[Math.Min(255, cy + 1) * 256 + cx];
+            var left = tile.Field.Density[cy * BloodField.Side + Math.Max(0, cx - 1)];
+            var right = tile.Field.Density[cy * BloodField.Side + Math.Min(BloodField.Side - 1, cx + 1)];
+            var below = tile.Field.Density[Math.Max(0, cy - 1) * BloodField.Side + cx];
+            var above = tile.Field.Density[Math.Min(BloodField.Side - 1, cy + 1) * BloodField.Side + cx];
             var rim = BloodAppearance.DryingRim(density, left, right, below, above);
             var grain = tile.Grain[i];
             // A negative value means not yet computed. Grain depends only on position, so it is
@@ -313,9 +313,9 @@ public sealed class SurfaceBlood
             for (var i = 0; i < tile.Field.Density.Length; ++i)
             {
                 if (tile.Field.Density[i] <= 0) { tile.NormalPixels[i] = FlatNormal; continue; }
-                int y = i / 256, x = i % 256;
-                var gx = tile.Heights[y * 256 + Math.Min(x + 1, 255)] - tile.Heights[y * 256 + Math.Max(0, x - 1)];
-                var gy = tile.Heights[Math.Min(y + 1, 255) * 256 + x] - tile.Heights[Math.Max(0, y - 1) * 256 + x];
+                int y = i / BloodField.Side, x = i % BloodField.Side;
+                var gx = tile.Heights[y * BloodField.Side + Math.Min(x + 1, BloodField.Side - 1)] - tile.Heights[y * BloodField.Side + Math.Max(0, x - 1)];
+                var gy = tile.Heights[Math.Min(y + 1, BloodField.Side - 1) * BloodField.Side + x] - tile.Heights[Math.Max(0, y - 1) * BloodField.Side + x];
                 var nx = -gx * 90f;
                 var ny = -gy * 90f;
                 var inv = 1 / MathF.Sqrt(nx * nx + ny * ny + 1);
@@ -379,7 +379,7 @@ public sealed class SurfaceBlood
     {
         var transform = tile.Collider.transform;
         // The tile's point on the quantized plane, in the collider's rotated, unscaled frame.
-        var local = tile.Normal * tile.PlaneDistance + tile.U * ((tile.Key.X + x / 96f) * 0.8f) + tile.V * ((tile.Key.Y + y / 96f) * 0.8f);
+        var local = tile.Normal * tile.PlaneDistance + tile.U * ((tile.Key.X + x / (float)BloodRelief.Cells) * BloodField.Extent) + tile.V * ((tile.Key.Y + y / (float)BloodRelief.Cells) * BloodField.Extent);
         var rotation = transform.rotation;
         var position = transform.position;
         var world = position + rotation * local;
@@ -425,9 +425,9 @@ public sealed class SurfaceBlood
             bestNormal = delta / gap;
             if (Vector3.Dot(bestNormal, normal) < 0) bestNormal = -bestNormal;
         }
-        int index = y * 97 + x;
+        int index = y * BloodRelief.Side + x;
         // Lifts the base vertex 0.002 off the surface so the stain does not z-fight with it.
-        tile.BaseVertices[index] = NetworkEffects.ToNumerics(transform.InverseTransformPoint(exact + bestNormal * .002f));
+        tile.BaseVertices[index] = NetworkEffects.ToNumerics(transform.InverseTransformPoint(exact + bestNormal * BloodProjection.Clearance));
         tile.Lift[index] = NetworkEffects.ToNumerics(transform.InverseTransformVector(bestNormal));
         var inverse = Quaternion.Inverse(rotation);
         return new Core.SurfacePoint(NetworkEffects.ToNumerics(inverse * (exact - position)), NetworkEffects.ToNumerics(inverse * bestNormal));
@@ -440,13 +440,13 @@ public sealed class SurfaceBlood
     private static Core.SurfacePoint? ProjectPlanar(Tile tile, int x, int y)
     {
         var transform = tile.Collider.transform;
-        var local = tile.Normal * tile.PlaneDistance + tile.U * ((tile.Key.X + x / 96f) * 0.8f) + tile.V * ((tile.Key.Y + y / 96f) * 0.8f);
+        var local = tile.Normal * tile.PlaneDistance + tile.U * ((tile.Key.X + x / (float)BloodRelief.Cells) * BloodField.Extent) + tile.V * ((tile.Key.Y + y / (float)BloodRelief.Cells) * BloodField.Extent);
         var rotation = transform.rotation;
         var position = transform.position;
         var world = position + rotation * local;
         var normal = rotation * tile.Normal;
-        int index = y * 97 + x;
-        tile.BaseVertices[index] = NetworkEffects.ToNumerics(transform.InverseTransformPoint(world + normal * .002f));
+        int index = y * BloodRelief.Side + x;
+        tile.BaseVertices[index] = NetworkEffects.ToNumerics(transform.InverseTransformPoint(world + normal * BloodProjection.Clearance));
         tile.Lift[index] = NetworkEffects.ToNumerics(transform.InverseTransformVector(normal));
         var inverse = Quaternion.Inverse(rotation);
         return new Core.SurfacePoint(NetworkEffects.ToNumerics(inverse * (world - position)), NetworkEffects.ToNumerics(inverse * normal));
@@ -477,20 +477,20 @@ public sealed class SurfaceBlood
         // with height computed from wetness only and no grain or rim. A missing neighbour gives 0.
         var heightAt = new Func<int, int, float>((x, y) =>
         {
-            if (x >= 0 && x < 256 && y >= 0 && y < 256) return tile.Heights[y * 256 + x];
-            int nx = x < 0 ? -1 : x < 256 ? 0 : 1, ny = y < 0 ? -1 : y < 256 ? 0 : 1;
+            if (x >= 0 && x < BloodField.Side && y >= 0 && y < BloodField.Side) return tile.Heights[y * BloodField.Side + x];
+            int nx = x < 0 ? -1 : x < BloodField.Side ? 0 : 1, ny = y < 0 ? -1 : y < BloodField.Side ? 0 : 1;
             if (!_tiles.TryGetValue(tile.Key with { X = tile.Key.X + nx, Y = tile.Key.Y + ny }, out var neighbor)) return 0;
             // Example: x = 256, y = 10 gives nx = 1, ny = 0 and index 10×256 + 0, the neighbour's
             // first column.
-            var i = (y - ny * 256) * 256 + x - nx * 256;
+            var i = (y - ny * BloodField.Side) * BloodField.Side + x - nx * BloodField.Side;
             var d = neighbor.Field.Density[i];
             return BloodRelief.Height(d, BloodField.Wetness(now, neighbor.Field.FreshAt[i], Settings.DrySeconds.Value, d));
         });
-        for (var y = 0; y < 97; ++y) for (var x = 0; x < 97; ++x)
+        for (var y = 0; y < BloodRelief.Side; ++y) for (var x = 0; x < BloodRelief.Side; ++x)
             {
-                var i = y * 97 + x;
+                var i = y * BloodRelief.Side + x;
                 if (!tile.Projection.Valid(i)) { tile.Vertices[i] = new UnityEngine.Vector3(o.X, o.Y, o.Z); continue; }
-                var height = BloodRelief.Sample(x / 96f, y / 96f, heightAt);
+                var height = BloodRelief.Sample(x / (float)BloodRelief.Cells, y / (float)BloodRelief.Cells, heightAt);
                 var lift = tile.BaseVertices[i] + tile.Lift[i] * height;
                 tile.Vertices[i] = new UnityEngine.Vector3(lift.X, lift.Y, lift.Z);
             }
@@ -546,17 +546,17 @@ public sealed class SurfaceBlood
         internal bool Queued, ShapeDirty; internal bool WasWet, EmptyReported, FlatFallbackReported;
         internal float NextRefresh;
         internal readonly BloodProjection Projection = new();
-        internal readonly Color32[] Pixels = new Color32[65536];
-        internal readonly Color32[] WetPixels = new Color32[65536];
-        internal readonly Color32[] NormalPixels = new Color32[65536];
-        internal readonly float[] Grain = new float[65536];
-        internal readonly float[] Heights = new float[65536];
+        internal readonly Color32[] Pixels = new Color32[BloodField.Side * BloodField.Side];
+        internal readonly Color32[] WetPixels = new Color32[BloodField.Side * BloodField.Side];
+        internal readonly Color32[] NormalPixels = new Color32[BloodField.Side * BloodField.Side];
+        internal readonly float[] Grain = new float[BloodField.Side * BloodField.Side];
+        internal readonly float[] Heights = new float[BloodField.Side * BloodField.Side];
         /// <summary>
         /// BaseVertices holds surface points in collider-local space. Lift holds the local
         /// direction to raise them by height.
         /// </summary>
-        internal readonly System.Numerics.Vector3[] BaseVertices = new System.Numerics.Vector3[9409], Lift = new System.Numerics.Vector3[9409];
-        internal readonly Vector3[] Vertices = new Vector3[9409];
+        internal readonly System.Numerics.Vector3[] BaseVertices = new System.Numerics.Vector3[BloodRelief.VertexCount], Lift = new System.Numerics.Vector3[BloodRelief.VertexCount];
+        internal readonly Vector3[] Vertices = new Vector3[BloodRelief.VertexCount];
         internal int LastRefreshFrame = -1;
 
         /// <summary>

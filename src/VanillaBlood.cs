@@ -38,7 +38,7 @@ internal static class VanillaBlood
 [HarmonyPatch(typeof(ImpactProperties), nameof(ImpactProperties.ReceiveAttack))]
 static class BloodSurfacePatch
 {
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     static void Prefix(ImpactProperties __instance, Attack attack) => CrimsonMod.Instance?.BloodImpact(__instance, attack);
 }
 

@@ -75,7 +75,7 @@ internal sealed class BloodProjection
             var a = _candidates[i]; var b = _candidates[i + 1]; var c = _candidates[i + 2];
             if (!Valid(a) || !Valid(b) || !Valid(c)) continue;
             var pa = _points[a]; var pb = _points[b]; var pc = _points[c];
-            if (!SurfacePatch.Connected(pa.Point, pb.Point, pc.Point, pa.Normal, pb.Normal, pc.Normal, 0.008333334f)) continue;
+            if (!SurfacePatch.Connected(pa.Point, pb.Point, pc.Point, pa.Normal, pb.Normal, pc.Normal, BloodField.Extent / BloodRelief.Cells)) continue;
             Triangles.Add(a);
             Triangles.Add(b);
             Triangles.Add(c);
@@ -113,7 +113,7 @@ internal sealed class BloodProjection
             var a = _candidates[i]; var b = _candidates[i + 1]; var c = _candidates[i + 2];
             if (!Valid(a) || !Valid(b) || !Valid(c)) continue;
             var pa = _points[a]; var pb = _points[b]; var pc = _points[c];
-            if (!SurfacePatch.Connected(pa.Point, pb.Point, pc.Point, pa.Normal, pb.Normal, pc.Normal, 0.008333334f)) continue;
+            if (!SurfacePatch.Connected(pa.Point, pb.Point, pc.Point, pa.Normal, pb.Normal, pc.Normal, BloodField.Extent / BloodRelief.Cells)) continue;
             Triangles.Add(a);
             Triangles.Add(b);
             Triangles.Add(c);
@@ -154,7 +154,7 @@ internal static class BloodRelief
     /// </summary>
     internal static float Sample(float u, float v, Func<int, int, float> texel)
     {
-        var x = u * 256f - 0.5f; var y = v * 256f - 0.5f;
+        var x = u * BloodField.Side - 0.5f; var y = v * BloodField.Side - 0.5f;
         var x0 = (int)MathF.Floor(x); var y0 = (int)MathF.Floor(y);
         var fx = x - x0; var fy = y - y0;
         var a = texel(x0, y0) * (1f - fx) + texel(x0 + 1, y0) * fx;
@@ -214,11 +214,11 @@ internal static class BloodRelief
     /// </summary>
     private static bool Covered(ReadOnlySpan<float> density, int x, int y)
     {
-        var left = Math.Max(0, (int)MathF.Floor(x * 256f / Cells - 0.5f));
-        var right = Math.Min(255, (int)MathF.Ceiling((x + 1) * 256f / Cells - 0.5f));
-        var top = Math.Max(0, (int)MathF.Floor(y * 256f / Cells - 0.5f));
-        var bottom = Math.Min(255, (int)MathF.Ceiling((y + 1) * 256f / Cells - 0.5f));
-        for (var sy = top; sy <= bottom; sy++) for (var sx = left; sx <= right; sx++) if (density[sy * 256 + sx] > 0f) return true;
+        var left = Math.Max(0, (int)MathF.Floor(x * BloodField.Side / (float)Cells - 0.5f));
+        var right = Math.Min(BloodField.Side - 1, (int)MathF.Ceiling((x + 1) * BloodField.Side / (float)Cells - 0.5f));
+        var top = Math.Max(0, (int)MathF.Floor(y * BloodField.Side / (float)Cells - 0.5f));
+        var bottom = Math.Min(BloodField.Side - 1, (int)MathF.Ceiling((y + 1) * BloodField.Side / (float)Cells - 0.5f));
+        for (var sy = top; sy <= bottom; sy++) for (var sx = left; sx <= right; sx++) if (density[sy * BloodField.Side + sx] > 0f) return true;
         return false;
     }
 }

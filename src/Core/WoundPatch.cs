@@ -76,7 +76,7 @@ internal static class WoundPatch {
             if (poly.Count < 3)
                 continue;
             // Past 512 clipped triangles the whole mark is abandoned rather than truncated.
-            if (patch.Count >= 512)
+            if (patch.Count >= BulletMark.MaxTriangles)
                 return Array.Empty<WoundVertex>();
             patch.Add(t, poly);
             foreach (int idx in new[] { a, b, c }) {
