@@ -464,8 +464,7 @@ public sealed class SurfaceBlood
                 (x, y) => ProjectPlanar(tile, x, y)))
         {
             advanced = true;
-            // Count the use that is still true at the end of the pass, not a transient fan set replaced
-            // on the next refresh by a face-aligned intersection.
+            // Each tile is counted once, the first time it falls back.
             if (!tile.FlatFallbackReported) { ++FlatFallbackPatches; tile.FlatFallbackReported = true; }
             LastSurfaceStatus = "map patch used impact-plane fallback";
         }

@@ -214,7 +214,7 @@ namespace Crimson.Core
         }
     }
 
-    /// <summary>Head stains are one vivid puddle with jagged horizontal pseudopods.</summary>
+    /// <summary>Irregular outlines for stains and marks, as a radius multiplier by angle.</summary>
     internal static class StainShape
     {
         /// <summary>
@@ -350,8 +350,8 @@ namespace Crimson.Core
         /// </summary>
         internal bool Valid()
         {
-            // Reject unknown compatible flags too, otherwise a forward peer can reinterpret hard
-            // packets silently as soft or spoof an unimplemented treatment.
+            // Unknown kinds, flag bits and organs are rejected, so a packet from another version is
+            // never misread.
             if ((byte)Kind > 5 || Epoch == 0 || Level == 0 || Sequence == 0 || Flags > 255 || Organ > (Organ)9) return false;
             if (!Finite(Point) || !Finite(Direction) || !Finite(Normal) || !Finite(ExitPoint) || !float.IsFinite(Amount)) return false;
             // Without HasExit, ExitPoint must be exactly zero, so each packet has only one

@@ -7,7 +7,7 @@ using System.Numerics;
 
 namespace Crimson.Core;
 
-/// <summary>The topological identity of a welded CAD-grid vertex.</summary>
+/// <summary>A point on a source triangle, held as three vertex indices and barycentric weights.</summary>
 internal readonly record struct WoundVertex(
     int A, int B, int C, Vector3 Weights, Vector2 UV, float Facing)
 {
